@@ -4,6 +4,8 @@
  * Each function does the real thing where Linux has one; otherwise it answers as a Windows
  * machine whose one user is logged on in session 1 with first-run setup complete.
  */
+#define _GNU_SOURCE
+#include <sys/socket.h>
 #include "win32.h"
 
 #define MOVEFILE_DELAY_UNTIL_REBOOT 4
@@ -26,5 +28,17 @@ DWORD WTSGetActiveConsoleSessionId(void)
 BOOL CloseHandle(HANDLE handle)
 {
     (void)handle;
+    return TRUE;
+}
+
+/* Under Mono a named pipe is a Unix socket, and the pipe handle is its descriptor: the peer's
+ * credentials give the client's process id. */
+BOOL GetNamedPipeClientProcessId(HANDLE pipe, DWORD *clientProcessId)
+{
+    struct ucred cred;
+    socklen_t length = sizeof cred;
+    if (getsockopt((int)(intptr_t)pipe, SOL_SOCKET, SO_PEERCRED, &cred, &length) != 0)
+        FAIL(ERROR_INVALID_HANDLE);
+    *clientProcessId = (DWORD)cred.pid;
     return TRUE;
 }

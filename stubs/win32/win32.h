@@ -15,5 +15,6 @@ typedef uint16_t WCHAR;
 /* Mono reads errno as the last Win32 error after a call marked SetLastError. */
 #define FAIL(code) do { errno = (code); return FALSE; } while (0)
 
+#define ERROR_INVALID_HANDLE 6
 #define ERROR_NO_TOKEN 1008
 #endif

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using Evritra.Vantage.RpcClient;
+using RpcClient = Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 using Evritra.VantageService.ConfigService;
 using Evritra.VantageService.Subscription;

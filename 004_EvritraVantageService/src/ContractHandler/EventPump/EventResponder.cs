@@ -127,7 +127,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                         // below.
                         while (eventQueue.TryDequeue(out var clientEvent, () =>
                         {
-                            if (heartBeat?.Invoke() == RpcCallbackResult.CallStatusCanceled)
+                            if (heartBeat?.Invoke() == RpcCallbackResult.Cancel)
                                 throw new OperationCanceledException("Canceled by Client");
                         }, 3000))
                         {
@@ -142,7 +142,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                             try
                             {
                                 // Block until App respond. we will cancel listen when it fails or calls RPC.CancelCall().
-                                if ((RpcCallbackResult)Evritra.Vantage.RpcServer.ReportProgress(clientResponse.ToJson()) == RpcCallbackResult.CallStatusCanceled)
+                                if ((RpcCallbackResult)Evritra.Vantage.RpcServer.ReportProgress(clientResponse.ToJson()) == RpcCallbackResult.Cancel)
                                 {
                                     break;
                                 }
