@@ -203,7 +203,7 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
                     // Null values are written as empty strings, so all three registry values
                     // always exist after a save.
                     var value = string.IsNullOrEmpty(info) ? string.Empty : info;
-                    Device.Registry.WriteValue(regPath, name, value, false, RegistryValueType.String);
+                    Device.Registry.WriteValue(regPath, name, value, false, RegistryValueType.STRING);
                 }
 
                 write(segmentName, config.Segment);
