@@ -5,10 +5,19 @@
  * machine whose one user is logged on in session 1 with first-run setup complete.
  */
 #define _GNU_SOURCE
+#include <fcntl.h>
+#include <limits.h>
+#include <signal.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
 #include <sys/socket.h>
+#include <unistd.h>
 #include "win32.h"
 
 #define MOVEFILE_DELAY_UNTIL_REBOOT 4
+#define APPMODEL_ERROR_NO_PACKAGE 15700
+#define PACKAGE_VARIABLE "PACKAGE_FAMILY_NAME="
 
 /* Only the delay-until-reboot form is called. Windows records the path for deletion at the next
  * start; this machine keeps no such list, so the request is accepted and nothing is recorded. */
@@ -24,7 +33,6 @@ DWORD WTSGetActiveConsoleSessionId(void)
     return 1;
 }
 
-/* Handles given out by these stand-ins hold no resources. */
 BOOL CloseHandle(HANDLE handle)
 {
     (void)handle;
@@ -41,4 +49,98 @@ BOOL GetNamedPipeClientProcessId(HANDLE pipe, DWORD *clientProcessId)
         FAIL(ERROR_INVALID_HANDLE);
     *clientProcessId = (DWORD)cred.pid;
     return TRUE;
+}
+
+HANDLE OpenProcess(DWORD access, BOOL inherit, DWORD pid)
+{
+    (void)access;
+    (void)inherit;
+    if (pid == 0 || (kill((pid_t)pid, 0) != 0 && errno != EPERM)) {
+        errno = ERROR_INVALID_PARAMETER;
+        return NULL;
+    }
+    return (HANDLE)(intptr_t)pid;
+}
+
+/* Reads /proc/<pid>/<name> whole; NUL-separated entries stay as they are. */
+static size_t read_proc(int pid, const char *name, char *buffer, size_t size)
+{
+    char path[64];
+    snprintf(path, sizeof path, "/proc/%d/%s", pid, name);
+    int fd = open(path, O_RDONLY);
+    if (fd < 0)
+        return 0;
+    size_t total = 0;
+    ssize_t n;
+    while (total + 1 < size && (n = read(fd, buffer + total, size - 1 - total)) > 0)
+        total += (size_t)n;
+    close(fd);
+    buffer[total] = 0;
+    return total;
+}
+
+static int ends_with_exe(const char *arg)
+{
+    size_t n = strlen(arg);
+    return n > 4 && strcasecmp(arg + n - 4, ".exe") == 0;
+}
+
+/* The program the process runs. Under Mono the process is mono itself, so the answer is the
+ * first .exe on its command line other than mono-service.exe, which hosts a service. */
+BOOL QueryFullProcessImageNameW(HANDLE process, DWORD flags, WCHAR *exeName, DWORD *size)
+{
+    (void)flags;
+    int pid = HANDLE_PID(process);
+    char cmdline[8192], image[2 * PATH_MAX], link[64];
+    image[0] = 0;
+    size_t length = read_proc(pid, "cmdline", cmdline, sizeof cmdline);
+    for (size_t i = 0; i < length; i += strlen(cmdline + i) + 1) {
+        const char *arg = cmdline + i;
+        const char *base = strrchr(arg, '/') ? strrchr(arg, '/') + 1 : arg;
+        if (i > 0 && ends_with_exe(arg) && strcasecmp(base, "mono-service.exe") != 0) {
+            if (arg[0] == '/')
+                snprintf(image, sizeof image, "%s", arg);
+            else {
+                char cwd[PATH_MAX];
+                snprintf(link, sizeof link, "/proc/%d/cwd", pid);
+                ssize_t n = readlink(link, cwd, sizeof cwd - 1);
+                cwd[n > 0 ? n : 0] = 0;
+                snprintf(image, sizeof image, "%s/%s", cwd, arg);
+            }
+            break;
+        }
+    }
+    if (!image[0]) {
+        snprintf(link, sizeof link, "/proc/%d/exe", pid);
+        ssize_t n = readlink(link, image, sizeof image - 1);
+        if (n <= 0)
+            FAIL(ERROR_INVALID_HANDLE);
+        image[n] = 0;
+    }
+    if (strlen(image) + 1 > *size)
+        FAIL(ERROR_INSUFFICIENT_BUFFER);
+    *size = (DWORD)to_utf16(image, exeName, *size);
+    return TRUE;
+}
+
+/* A process's package identity is the PACKAGE_FAMILY_NAME variable of its environment, so a run
+ * can play a packaged app. */
+long GetPackageFamilyName(HANDLE process, uint32_t *length, WCHAR *name)
+{
+    char environ[65536];
+    size_t total = read_proc(HANDLE_PID(process), "environ", environ, sizeof environ);
+    size_t prefix = strlen(PACKAGE_VARIABLE);
+    for (size_t i = 0; i < total; i += strlen(environ + i) + 1) {
+        if (strncmp(environ + i, PACKAGE_VARIABLE, prefix) == 0) {
+            const char *value = environ + i + prefix;
+            uint32_t needed = (uint32_t)strlen(value) + 1;
+            if (name == NULL || *length < needed) {
+                *length = needed;
+                return ERROR_INSUFFICIENT_BUFFER;
+            }
+            *length = (uint32_t)to_utf16(value, name, *length) + 1;
+            return 0;
+        }
+    }
+    return APPMODEL_ERROR_NO_PACKAGE;
 }

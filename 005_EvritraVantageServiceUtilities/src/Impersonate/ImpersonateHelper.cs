@@ -25,7 +25,7 @@ namespace Evritra.VantageService.Utilities.Impersonate
             }
             finally
             {
-                NativeMethods.CloseHandle(token);
+                Utilities.NativeMethods.CloseHandle(token);
             }
         }
 
@@ -63,10 +63,6 @@ namespace Evritra.VantageService.Utilities.Impersonate
             [DllImport("advapi32.dll", SetLastError = true)]
             [return: MarshalAs(UnmanagedType.Bool)]
             public static extern bool RevertToSelf();
-
-            [DllImport("kernel32.dll", SetLastError = true)]
-            [return: MarshalAs(UnmanagedType.Bool)]
-            public static extern bool CloseHandle(IntPtr handle);
         }
     }
 }
