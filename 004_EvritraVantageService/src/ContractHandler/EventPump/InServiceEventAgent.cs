@@ -80,7 +80,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                         // for listeners of that event.
                         var ethEvent = new Evritra.VantageService.Utilities.EventHub.EventArgs.Event
                         {
-                            Name = KnownEvents.SessionChangeUndelayed.ToString(),
+                            Name = KnownEvents.UnDelayedSessionChangeEvent.ToString(),
                             EventArgs = args.ToJson()
                         };
 
