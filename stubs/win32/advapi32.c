@@ -12,3 +12,15 @@ BOOL RevertToSelf(void)
 {
     return TRUE;
 }
+
+/* The token WTSQueryUserToken hands out stands for a logon this machine does not have, so no
+ * process can be created with it: the answer Windows gives when no user token is to be had. */
+BOOL CreateProcessAsUserW(HANDLE token, const WCHAR *application, WCHAR *commandLine, void *processAttributes,
+                          void *threadAttributes, BOOL inheritHandles, DWORD flags, void *environment,
+                          const WCHAR *directory, void *startupInfo, void *processInformation)
+{
+    (void)token; (void)application; (void)commandLine; (void)processAttributes; (void)threadAttributes;
+    (void)inheritHandles; (void)flags; (void)environment; (void)directory; (void)startupInfo;
+    (void)processInformation;
+    FAIL(ERROR_NO_TOKEN);
+}

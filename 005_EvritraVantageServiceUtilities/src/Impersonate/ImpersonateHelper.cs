@@ -14,8 +14,8 @@ namespace Evritra.VantageService.Utilities.Impersonate
 
         public ImpersonateHelper()
         {
-            var sessionId = NativeMethods.WTSGetActiveConsoleSessionId();
-            if (sessionId == NoSession || !NativeMethods.WTSQueryUserToken(sessionId, out var token))
+            var sessionId = Utilities.NativeMethods.WTSGetActiveConsoleSessionId();
+            if (sessionId == NoSession || !Utilities.NativeMethods.WTSQueryUserToken(sessionId, out var token))
             {
                 return;
             }
@@ -49,13 +49,6 @@ namespace Evritra.VantageService.Utilities.Impersonate
 
         private static class NativeMethods
         {
-            [DllImport("kernel32.dll")]
-            public static extern uint WTSGetActiveConsoleSessionId();
-
-            [DllImport("wtsapi32.dll", SetLastError = true)]
-            [return: MarshalAs(UnmanagedType.Bool)]
-            public static extern bool WTSQueryUserToken(uint sessionId, out IntPtr token);
-
             [DllImport("advapi32.dll", SetLastError = true)]
             [return: MarshalAs(UnmanagedType.Bool)]
             public static extern bool ImpersonateLoggedOnUser(IntPtr token);
