@@ -12,6 +12,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/socket.h>
+#include <sys/utsname.h>
 #include <unistd.h>
 #include "win32.h"
 
@@ -26,6 +27,46 @@ BOOL MoveFileExW(const WCHAR *existing, const WCHAR *newName, DWORD flags)
     (void)existing;
     (void)newName;
     return (flags & MOVEFILE_DELAY_UNTIL_REBOOT) ? TRUE : FALSE;
+}
+
+BOOL CreateHardLink(const char *fileName, const char *existingFileName, void *securityAttributes)
+{
+    (void)securityAttributes;
+    char target[4096], source[4096];
+    snprintf(target, sizeof target, "%s", fileName);
+    snprintf(source, sizeof source, "%s", existingFileName);
+    linux_path(target);
+    linux_path(source);
+    if (link(source, target) != 0)
+        FAIL(ERROR_ACCESS_DENIED);
+    return TRUE;
+}
+
+BOOL OOBEComplete(BOOL *isOobeComplete)
+{
+    *isOobeComplete = TRUE;
+    return TRUE;
+}
+
+/* This process runs natively (no WOW64); the machine is the one uname names. */
+BOOL IsWow64Process2(HANDLE process, uint16_t *processMachine, uint16_t *nativeMachine)
+{
+    (void)process;
+    struct utsname name;
+    uname(&name);
+    *processMachine = 0;
+    *nativeMachine = strcmp(name.machine, "aarch64") == 0 ? 0xAA64 : strcmp(name.machine, "x86_64") == 0 ? 0x8664 : 0x14C;
+    return TRUE;
+}
+
+/* The answer of 64-bit Windows; called (CharSet.Auto, so narrow) to tell a 64-bit system. */
+DWORD GetSystemWow64Directory(char *buffer, DWORD size)
+{
+    static const char folder[] = "C:\\Windows\\SysWOW64";
+    if (size < sizeof folder)
+        return sizeof folder;
+    memcpy(buffer, folder, sizeof folder);
+    return sizeof folder - 1;
 }
 
 DWORD WTSGetActiveConsoleSessionId(void)

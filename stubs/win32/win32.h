@@ -17,6 +17,7 @@ typedef uint16_t WCHAR;
 /* Mono reads errno as the last Win32 error after a call marked SetLastError. */
 #define FAIL(code) do { errno = (code); return FALSE; } while (0)
 
+#define ERROR_ACCESS_DENIED 5
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
@@ -42,6 +43,14 @@ static inline void to_utf8(const WCHAR *in, char *out, size_t size)
         }
     }
     out[n] = 0;
+}
+
+/* A Windows path as Linux takes it: backslashes become slashes. */
+static inline void linux_path(char *path)
+{
+    for (; *path; path++)
+        if (*path == '\\')
+            *path = '/';
 }
 
 /* UTF-8 to UTF-16; returns the number of characters written, without the terminator. */

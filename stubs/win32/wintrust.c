@@ -62,6 +62,7 @@ long WinVerifyTrust(HANDLE window, void *action, WINTRUST_DATA *data)
         return TRUST_E_SUBJECT_FORM_UNKNOWN;
     char path[4096];
     to_utf8(data->pFile->pcwszFilePath, path, sizeof path);
+    linux_path(path);
     long size = security_directory_size(path);
     if (size < 0)
         return TRUST_E_SUBJECT_FORM_UNKNOWN;

@@ -5,8 +5,6 @@ using Evritra.VantageService.ContractHandler.DeviceFilter.Upe;
 using Evritra.VantageService.ContractHandler.EventPump;
 using Evritra.VantageService.EventPump;
 using Evritra.VantageService.EventPump.KnownEventSource;
-using Evritra.VantageService.PackageStateReport;
-using Evritra.VantageService.PackageStateReport.FreeSpaceCollector;
 using Evritra.VantageService.Subscription;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;

@@ -7,7 +7,6 @@ using Evritra.VantageService.Subscription;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.ExceptionUtil;
-using Evritra.VantageService.Utilities.Jsonlogic.Model.VersionUtil;
 using Evritra.VantageService.Utilities.RegistryUtil;
 using Evritra.VantageService.Utilities.TelemetryClient;
 using Evritra.VantageService.Utilities.WinRTHelper;

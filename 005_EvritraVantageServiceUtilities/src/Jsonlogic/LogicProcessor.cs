@@ -1,3 +1,4 @@
+using System.Linq;
 using JsonLogic.Net;
 using Evritra.VantageService.Utilities.Jsonlogic.Model;
 using Newtonsoft.Json.Linq;
@@ -6,7 +7,8 @@ namespace Evritra.VantageService.Utilities.Jsonlogic
 {
     /// <summary>
     /// JsonLogic rules over the device's filter data, evaluated by JsonLogic.Net: a "var" reads
-    /// the data's properties, and a dictionary's entries by key ("UserTags.k").
+    /// the data's public properties, inherited ones included, and a dictionary's entries by key
+    /// ("UserTags.k").
     /// </summary>
     public class LogicProcessor
     {
@@ -14,7 +16,10 @@ namespace Evritra.VantageService.Utilities.Jsonlogic
 
         public JToken Evaluate(JToken rule, IEvritraFilterDataProvidor data)
         {
-            var result = _evaluator.Apply(rule, data);
+            // JsonLogic.Net reads only the properties a type declares itself, so the data is handed
+            // on as a dictionary of all of them.
+            var properties = data.GetType().GetProperties().ToDictionary(property => property.Name, property => property.GetValue(data));
+            var result = _evaluator.Apply(rule, properties);
             return result == null ? JValue.CreateNull() : JToken.FromObject(result);
         }
     }

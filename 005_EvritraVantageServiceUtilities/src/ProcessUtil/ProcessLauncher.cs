@@ -32,7 +32,7 @@ namespace Evritra.VantageService.Utilities.ProcessUtil
         {
             try
             {
-                var process = Process.Start(new ProcessStartInfo(path, arguments)
+                var process = Process.Start(new ProcessStartInfo(Path.GetFullPath(path), arguments)
                 {
                     UseShellExecute = false,
                     CreateNoWindow = true,

@@ -5,14 +5,9 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Text.RegularExpressions;
 using Evritra.Vantage.SetupUtility.Utilities;
-using Evritra.VantageService.AutoUpdate.Crypto;
-using Evritra.VantageService.AutoUpdate.Events;
-using Evritra.VantageService.AutoUpdate.Maintain;
-using Evritra.VantageService.AutoUpdate.Model;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.EventHub.EventArgs;
-using Evritra.VantageService.Utilities.Metrics;
 using Evritra.VantageService.Utilities.RegistryUtil;
 
 namespace Evritra.VantageService.AutoUpdate.Updater

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
-using Evritra.ImController.Contracts.Contracts.Dependency;
 using Evritra.Vantage.Utilities.CVHelper.Validation;
 using Evritra.Vantage.ImClient;
 using Evritra.VantageService.AutoUpdate;
@@ -38,7 +37,7 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
         {
             Response response = null;
             // The event pump is started on every command, whatever the command is.
-            EventPump.EventPump.Instance.KickOff();
+            Evritra.VantageService.EventPump.EventPump.Instance.KickOff();
             switch (command)
             {
                 case "Get-ImcStatus":

@@ -186,7 +186,7 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
 
         private static void FireSelfSelectChangeEvent(SelfSelectConfig config)
         {
-            EventPump.EventPump.Instance.FireEvent(new Event { Name = SelfSelectChanged, EventArgs = config.ToJson() });
+            Evritra.VantageService.EventPump.EventPump.Instance.FireEvent(new Event { Name = SelfSelectChanged, EventArgs = config.ToJson() });
         }
 
         private void SaveConfigToRegistry(SelfSelectConfig config)

@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Schema;
 using System.Linq;
 using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper;
 using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Model;
@@ -148,7 +147,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
                 {
                     // Blocks until the event pump grants permission, which happens on every pass
                     // of the loop.
-                    EventPump.EventPump.Instance.GainExecutionPermission();
+                    Evritra.VantageService.EventPump.EventPump.Instance.GainExecutionPermission();
 
                     // Do not operate upe server in non Vantage Consumer.
                     if (IsConsumerVantageInstalled())

@@ -9,7 +9,6 @@ using Evritra.VantageService.Configurations;
 using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Model;
 using Evritra.VantageService.Utilities;
 using Newtonsoft.Json;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
 {

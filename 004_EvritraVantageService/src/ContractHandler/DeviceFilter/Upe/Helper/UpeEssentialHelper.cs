@@ -6,7 +6,6 @@ using Evritra.VantageService.Configurations;
 using Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Model;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.DeviceInformation;
-using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 
 namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
 {
