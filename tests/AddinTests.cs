@@ -15,7 +15,7 @@ namespace Tests
   <Name>Evritra.Vantage.TestAddin</Name>
   <Version>1.0.0.0</Version>
   <RunAs>System</RunAs>
-  <Contracts><Contract Name=""Test.Echo"" /><Contract Name=""Test.Other"" /></Contracts>
+  <Contracts><Contract Name=""Test.Echo"" /><Contract Name=""Vantage.Telemetry"" /></Contracts>
   <EventSubscriptions>
     <EventSubscription><Name>SessionChange</Name><SubscriptionArgsJson>{""Triggers"":[5]}</SubscriptionArgsJson></EventSubscription>
   </EventSubscriptions>
@@ -31,7 +31,7 @@ namespace Tests
             Assert.Equal("Evritra.Vantage.TestAddin", manifest.Name);
             Assert.Equal("1.0.0.0", manifest.Version);
             Assert.True(manifest.IsElevatedAddin);
-            Assert.Equal(new[] { "Test.Echo", "Test.Other" }, manifest.Contracts.Select(contract => contract.Name));
+            Assert.Equal(new[] { "Test.Echo", "Vantage.Telemetry" }, manifest.Contracts.Select(contract => contract.Name));
             var subscription = Assert.Single(manifest.EventSubscriptions);
             Assert.Equal("SessionChange", subscription.Name);
             Assert.NotNull(subscription.EventSubArgs);

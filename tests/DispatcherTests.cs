@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 using Evritra.VantageService.Addin;
+using Evritra.VantageService.ContractHandler.EventPump;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.TelemetryClient;
@@ -248,21 +249,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TelemetryWithoutItsAddinIsRefused()
-        {
-            Assert.Equal("TelemetryAddinMissing", Service.Dispatch("Vantage.Telemetry", "LogEvent", "{}").ErrorDesc);
-            var server = Service.Serve("8EEFA2E8-D033-4A08-A484-139C0B09371D");
-            try
-            {
-                Assert.False(new TelemetryLogger("Tests", "1.0", "id").LogEvent("TestEvent", new { A = 1 }, null).Result);
-            }
-            finally
-            {
-                server.Stop();
-            }
-        }
-
-        [Fact]
         public void UnknownContractGetsBrokerError()
         {
             var response = Service.Dispatch("Some.Unknown", "Do-It");
@@ -270,8 +256,11 @@ namespace Tests
             Assert.Contains("Some.Unknown", response.ErrorDesc);
         }
 
+        /// <summary>
+        /// The test add-in owns Test.Echo and Vantage.Telemetry; its host is the stand-in.
+        /// </summary>
         [Fact]
-        public void AddinContractIsAnsweredByItsHostWhichMayKeepOnlyItselfAlive()
+        public void AddinContractsAreAnsweredByItsHostWhichMayKeepOnlyItselfAlive()
         {
             var answer = Payload(Service.Dispatch("Test.Echo", "Say", "hi"));
             Assert.Equal(Service.TestAddin, (string)answer["addin"]);
@@ -279,15 +268,25 @@ namespace Tests
             Assert.Equal("hi", (string)answer["Payload"]);
 
             var hostPid = (uint)AddinHostManager.AddinPidMap["SYSTEM-" + Service.TestAddin];
+            var server = Service.Serve("8EEFA2E8-D033-4A08-A484-139C0B09371D");
             try
             {
+                Assert.True(new TelemetryLogger("Tests", "1.0", "id").LogEvent("TestEvent", new { A = 1 }, null).Result);
+
                 Assert.Equal(0, Service.Dispatch("AddinEnvironment", "Keep-Alive", Service.TestAddin, hostPid).ErrorCode);
                 Assert.Equal(403, Service.Dispatch("AddinEnvironment", "Keep-Alive", "Evritra.Vantage.OtherAddin", hostPid).ErrorCode);
                 Assert.Equal(403, Service.Dispatch("AddinEnvironment", "Exit", Service.TestAddin).ErrorCode);
                 Assert.Equal(404, Service.Dispatch("AddinEnvironment", "Sleep", Service.TestAddin, hostPid).ErrorCode);
+
+                Service.Dispatch("Evritra.Vantage.EventHub", "RegisterEvent", "{\"Name\":\"TestAddinEvent\"}", hostPid);
+                var nextStart = new AddinEventAgent(Service.TestAddin);
+                nextStart.InitializeEventSubscription(false);
+                Assert.Equal(new[] { "SessionChange", "TestAddinEvent" },
+                    nextStart.GetFullEventSubscription().EventSubscriptions.Select(subscription => subscription.Name).OrderBy(name => name));
             }
             finally
             {
+                server.Stop();
                 AddinHostManager.GetRunningAddin(Service.TestAddin)?.Dispose();
             }
         }

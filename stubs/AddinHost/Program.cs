@@ -2,8 +2,11 @@
 // serves its contracts for the service. Started as {name} {dllPath} {endpoint} {signalId}
 // {idleTimeout}, it serves the endpoint with the RPC library and loads nothing: AddinHost.Terminating
 // ends it, an EventRecieved event is accepted, and any other request is answered with what it got
-// (add-in, contract, command and payload), so a run shows the request went through.
+// (add-in, contract, command and payload), so a run shows the request went through. The real host
+// ends when the service's running signal ({signalId}) goes away; named signals do not cross
+// processes here, so this one ends when the process that started it has ended.
 using System;
+using System.IO;
 using System.Threading;
 using Evritra.Vantage;
 using Evritra.VantageService.Utilities.Contract;
@@ -56,9 +59,26 @@ namespace Evritra.Vantage.AddinHost
             {
                 // Without the signal the service waits its own timeout and goes on.
             }
+            var service = ParentProcessId();
+            new Thread(() =>
+            {
+                while (ParentProcessId() == service)
+                {
+                    Thread.Sleep(2000);
+                }
+                terminating.Set();
+            }) { IsBackground = true }.Start();
             terminating.Wait();
             server.Stop();
             return 0;
+        }
+
+        /// <summary>
+        /// From /proc/self/stat: "pid (name) state ppid ...".
+        /// </summary>
+        private static string ParentProcessId()
+        {
+            return File.ReadAllText("/proc/self/stat").Split(')')[1].Trim().Split(' ')[1];
         }
     }
 }

@@ -14,6 +14,7 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
     {
         private const string ServiceEndpoint = "8EEFA2E8-D033-4A08-A484-139C0B09371D";
         private const string Contract = "Vantage.Telemetry";
+        private static readonly TimeSpan AnswerTimeout = TimeSpan.FromSeconds(30);
 
         private readonly string _appName;
         private readonly string _appVersion;
@@ -27,7 +28,8 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
         }
 
         /// <summary>
-        /// Answers whether the add-in accepted the event.
+        /// Answers whether the add-in accepted the event; no answer within 30 seconds (a service
+        /// that cannot serve yet) counts as refused.
         /// </summary>
         public Task<bool> LogEvent(string eventName, object data, object reserved)
         {
@@ -39,7 +41,8 @@ namespace Evritra.VantageService.Utilities.TelemetryClient
                 EventName = eventName,
                 Data = data
             });
-            return Task.Run(() => Send("LogEvent", payload));
+            var send = Task.Run(() => Send("LogEvent", payload));
+            return Task.WhenAny(send, Task.Delay(AnswerTimeout)).ContinueWith(first => first.Result == send && send.Result);
         }
 
         /// <summary>

@@ -63,11 +63,22 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
             }
         }
 
+        /// <summary>
+        /// A task that cannot be deleted is only logged, so its subscription still ends; if it
+        /// runs later, nobody listens for it.
+        /// </summary>
         public void DeleteTask(ScheduleSubArgs args)
         {
             foreach (var task in args?.Tasks ?? new ScheduleSubArgs.ScheduledTask[0])
             {
-                _helper.DeleteTask(task.TaskName);
+                try
+                {
+                    _helper.DeleteTask(task.TaskName);
+                }
+                catch (Exception e)
+                {
+                    LogUtil.Logger.Warn("Failed to delete scheduled task " + task.TaskName + ": " + e.Message);
+                }
             }
         }
 
