@@ -4,7 +4,6 @@ namespace Evritra.Vantage.ServiceSetup
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows;
-    using Evritra.Vantage.ServiceSetup.Exceptions;
     using Evritra.Vantage.ServiceSetup.Setup;
     using Evritra.Vantage.SetupUtility.Utilities;
     using Evritra.VantageService.Utilities;

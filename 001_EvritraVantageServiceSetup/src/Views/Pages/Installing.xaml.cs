@@ -23,7 +23,7 @@ namespace Evritra.Vantage.ServiceSetup.Views.Pages
             ThreadPool.QueueUserWorkItem(_ =>
             {
 
-                var setup = new Setup.Setup() { ProgressCallback = OnInstallProgressReported};
+                var setup = new Evritra.Vantage.ServiceSetup.Setup.Setup() { ProgressCallback = OnInstallProgressReported};
 
                 setup.Install();
 

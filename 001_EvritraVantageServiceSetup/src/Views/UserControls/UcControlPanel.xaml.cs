@@ -15,11 +15,11 @@ namespace Evritra.Vantage.ServiceSetup.Views.UserControls
         }
 
         /// <summary>
-        /// Plain delegate properties: assigning replaces any earlier handler instead of adding one.
+        /// Events, so the pages can attach their handlers in XAML.
         /// </summary>
-        public EventHandler NextClicked { get; set; }
+        public event EventHandler NextClicked;
 
-        public EventHandler BackClicked { get; set; }
+        public event EventHandler BackClicked;
         #region ShowBack
 
         /// <summary>
