@@ -12,6 +12,7 @@ using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 using Evritra.VantageService.Addin;
 using Evritra.VantageService.ContractHandler.EventPump;
+using Evritra.VantageService.StateMachine;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.DeviceInformation;
 using Evritra.VantageService.Utilities.TelemetryClient;
@@ -162,6 +163,9 @@ namespace Tests
                     Assert.Contains("File Not Trusted", upgrade.ErrorDesc);
                 }
             }
+
+            Assert.Equal(0, Service.Dispatch("Dependency", "TriggerInstall").ErrorCode);
+            Assert.Equal(ServiceState.Stopping, ServiceStateMachine.Instance.State);
         }
 
         [Fact]
