@@ -27,11 +27,7 @@ namespace Evritra.VantageService.EventPump
         {
             () => NetworkEventSource.Instance,
             () => PowerEventSource.Instance,
-            () =>
-            {
-                AppxDeploymentEventSource.MonitorApps(new[] { Constants.ConsumerVantagePfn, Constants.CommercialVantagePfn, Constants.VantageBetaPfn });
-                return AppxDeploymentEventSource.Instance;
-            }
+            () => AppxDeploymentEventSource.Instance
         };
 
         private readonly ManualResetEventSlim _gate = new ManualResetEventSlim(false);
@@ -52,6 +48,7 @@ namespace Evritra.VantageService.EventPump
 
         public void Start()
         {
+            Run(() => AppxDeploymentEventSource.MonitorApps(new[] { Constants.ConsumerVantagePfn, Constants.CommercialVantagePfn, Constants.VantageBetaPfn }));
             foreach (var source in Sources)
             {
                 Run(() => source().Start());
