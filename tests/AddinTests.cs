@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Evritra.Vantage.SetupUtility.Helpers;
@@ -47,11 +46,7 @@ namespace Tests
             {
                 var first = temp.Write("in/a.txt", "first file");
                 var second = temp.Write("in/b.bin", "second\nfile");
-                var cab = Path.Combine(temp.Path, "test.cab");
-                using (var gcab = Process.Start(new ProcessStartInfo("gcab", $"-c -n {cab} {first} {second}") { UseShellExecute = false }))
-                {
-                    gcab.WaitForExit();
-                }
+                var cab = temp.WriteCabinet("test.cab", first, second);
                 var output = Path.Combine(temp.Path, "out");
 
                 Assert.True(UnZipHelper.ExtractCabPackage(cab, output));

@@ -78,10 +78,7 @@ namespace Tests
             string group = null;
             using (new HypothesisManager())
             {
-                for (var i = 0; i < 50 && !HypothesisManager.Load().TryGetValue("DashboardLayout", out group); i++)
-                {
-                    Thread.Sleep(100);
-                }
+                Service.Eventually(() => HypothesisManager.Load().TryGetValue("DashboardLayout", out group));
             }
             Assert.Contains(group, new[] { "A", "B" });
             using (new HypothesisManager())

@@ -35,15 +35,6 @@ namespace Tests
             return Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false });
         }
 
-        private static bool Eventually(Func<bool> condition)
-        {
-            for (var i = 0; i < 50 && !condition(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            return condition();
-        }
-
         [Fact]
         public void DeviceInfoAnswersFromThisDevice()
         {
@@ -118,7 +109,7 @@ namespace Tests
             var segment = "SMB-" + Guid.NewGuid().ToString("N");
             Service.Dispatch("Dependency", "Ping");
             Service.Dispatch("CustomerInfo.SelfSelect", "Update-Config", "{\"segment\":\"" + segment + "\"}");
-            Assert.True(Eventually(() => (bool)Payload(Service.Dispatch("Utilities.DeviceFilter", "eval",
+            Assert.True(Service.Eventually(() => (bool)Payload(Service.Dispatch("Utilities.DeviceFilter", "eval",
                 "{\"==\":[{\"var\":\"Segment\"},\"" + segment + "\"]}"))["result"]));
             Assert.False((bool)Payload(Service.Dispatch("Utilities.DeviceFilter", "eval",
                 "{\"==\":[{\"var\":\"Segment\"},\"" + segment + "2\"]}"))["result"]);

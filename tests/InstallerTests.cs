@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -17,22 +16,13 @@ namespace Tests
 {
     public class InstallerTests
     {
-        private static void MakeCabinet(string cab, params string[] files)
-        {
-            using (var gcab = Process.Start(new ProcessStartInfo("gcab", $"-c -n {cab} {string.Join(" ", files)}") { UseShellExecute = false }))
-            {
-                gcab.WaitForExit();
-            }
-        }
-
         [Fact]
         public void ServiceCabinetIsUnpackedIntoItsVersionFolder()
         {
             using (var temp = new TempFolder())
             {
-                var app = Path.Combine(temp.Path, "app");
-                Directory.CreateDirectory(app);
-                MakeCabinet(Path.Combine(app, "VantageService.1.2.3.4.cab"), temp.Write("files/EvritraVantageService.exe", "service"), temp.Write("files/Helper.dll", "helper"));
+                var app = Path.GetDirectoryName(temp.WriteCabinet("app/VantageService.1.2.3.4.cab",
+                    temp.Write("files/EvritraVantageService.exe", "service"), temp.Write("files/Helper.dll", "helper")));
                 var work = Path.Combine(temp.Path, "work");
                 Directory.CreateDirectory(work);
                 var installPath = ".";
@@ -51,9 +41,7 @@ namespace Tests
         {
             using (var temp = new TempFolder())
             {
-                var app = Path.Combine(temp.Path, "app");
-                Directory.CreateDirectory(app);
-                MakeCabinet(Path.Combine(app, "Addins.1.0.cab"), temp.Write("in/One.cab", "1"), temp.Write("in/Two.cab", "2"));
+                var app = Path.GetDirectoryName(temp.WriteCabinet("app/Addins.1.0.cab", temp.Write("in/One.cab", "1"), temp.Write("in/Two.cab", "2")));
                 var work = Path.Combine(temp.Path, "work");
                 Directory.CreateDirectory(work);
 

@@ -62,6 +62,18 @@ namespace Tests
             return server;
         }
 
+        /// <summary>
+        /// Whether the condition holds within five seconds.
+        /// </summary>
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (var i = 0; i < 50 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+            return condition();
+        }
+
         public static string RepositoryPath(string relative)
         {
             return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", relative));

@@ -24,6 +24,20 @@ namespace Tests
             return full;
         }
 
+        /// <summary>
+        /// A cabinet of the files, made with gcab.
+        /// </summary>
+        public string WriteCabinet(string relativePath, params string[] files)
+        {
+            var cabinet = System.IO.Path.Combine(Path, relativePath);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(cabinet));
+            using (var gcab = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcab", $"-c -n {cabinet} {string.Join(" ", files)}") { UseShellExecute = false }))
+            {
+                gcab.WaitForExit();
+            }
+            return cabinet;
+        }
+
         public void Dispose()
         {
             if (Directory.Exists(Path))
