@@ -94,10 +94,12 @@ namespace Evritra.Vantage
             }
         }
 
+        /// <summary>
+        /// The reader and writer leave the pipe open and buffer nothing; disposing the writer
+        /// would flush a pipe whose client may have gone.
+        /// </summary>
         public void Dispose()
         {
-            _reader.Dispose();
-            _writer.Dispose();
             _pipe.Dispose();
         }
     }

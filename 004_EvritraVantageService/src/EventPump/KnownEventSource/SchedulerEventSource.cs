@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Evritra.Vantage.SetupUtility.Utilities;
 using Evritra.VantageService.EventPump.KnownEventSource.Interfaces;
 using Evritra.VantageService.Utilities.EventHub.Subscription.SubArgs;
@@ -15,7 +16,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
         private static readonly Lazy<SchedulerEventSource> InstanceLazy =
             new Lazy<SchedulerEventSource>(() => new SchedulerEventSource());
 
-        private static readonly string ActionPath = AppDomain.CurrentDomain.BaseDirectory + "ScheduleEventAction.exe";
+        private static readonly string ActionPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ScheduleEventAction.exe");
 
         private readonly ISchedulerTaskHelper _helper = new SchedulerTaskHelper();
 
