@@ -24,7 +24,15 @@ namespace Tests
             Assert.Equal("21EV", smbios.Mt);
             Assert.Equal("EvriBook", smbios.Brand);
             Assert.Equal("14", smbios.SubBrand);
-            Assert.Equal("PF3XK7QZ", smbios.EvritraSerialNumber);
+            // The firmware table is the firmware stand-in's (stubs/win32/smbios.txt) where this
+            // machine's own cannot be read.
+            if (!File.Exists("/sys/firmware/dmi/tables/DMI"))
+            {
+                Assert.Equal("PF3XK7QZ", smbios.EvritraSerialNumber);
+                Assert.Equal("Notebook", smbios.EvritraEnclosureType);
+                Assert.Equal(new[] { "DDR4 1A2B3C4D 8589934592", "DDR4 5E6F7A8B 17179869184" },
+                    smbios.Memorys.Select(memory => $"{memory.MemoryType} {memory.SerialNumber} {memory.SizeInByte}"));
+            }
             Assert.Matches(new Regex("^[0-9a-f]{64}$"), smbios.EvritraDeviceId);
 
             var processor = Device.Processor;

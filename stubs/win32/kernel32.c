@@ -5,6 +5,7 @@
  * machine whose one user is logged on in session 1 with first-run setup complete.
  */
 #define _GNU_SOURCE
+#include <dlfcn.h>
 #include <fcntl.h>
 #include <limits.h>
 #include <signal.h>
@@ -184,4 +185,72 @@ long GetPackageFamilyName(HANDLE process, uint32_t *length, WCHAR *name)
         }
     }
     return APPMODEL_ERROR_NO_PACKAGE;
+}
+
+#define RSMB 0x52534D42
+#define SMBIOS_TABLE_MAX 65536
+
+/* The SMBIOS structure table: the machine's own, else the firmware stand-in smbios.txt beside
+ * this library (hex after its first line). The version comes from the machine's entry point
+ * ("_SM3_" or "_SM_"); the stand-in is written to SMBIOS 3.2. */
+static size_t read_smbios(uint8_t *table, uint8_t *major, uint8_t *minor)
+{
+    uint8_t entry[32];
+    int fd = open("/sys/firmware/dmi/tables/DMI", O_RDONLY);
+    if (fd >= 0) {
+        ssize_t n = read(fd, table, SMBIOS_TABLE_MAX);
+        close(fd);
+        fd = open("/sys/firmware/dmi/tables/smbios_entry_point", O_RDONLY);
+        ssize_t e = fd < 0 ? 0 : read(fd, entry, sizeof entry);
+        if (fd >= 0)
+            close(fd);
+        int v3 = e > 8 && memcmp(entry, "_SM3_", 5) == 0;
+        *major = e > 8 ? entry[v3 ? 7 : 6] : 0;
+        *minor = e > 8 ? entry[v3 ? 8 : 7] : 0;
+        return n > 0 ? (size_t)n : 0;
+    }
+    Dl_info self;
+    char path[PATH_MAX];
+    if (!dladdr((void *)read_smbios, &self) || !self.dli_fname)
+        return 0;
+    snprintf(path, sizeof path, "%.*s/smbios.txt", (int)(strrchr(self.dli_fname, '/') - self.dli_fname), self.dli_fname);
+    FILE *file = fopen(path, "r");
+    if (!file)
+        return 0;
+    size_t n = 0;
+    unsigned byte;
+    int c;
+    while ((c = fgetc(file)) != EOF && c != '\n')
+        ;
+    while (n < SMBIOS_TABLE_MAX && fscanf(file, " %2x", &byte) == 1)
+        table[n++] = (uint8_t)byte;
+    fclose(file);
+    *major = 3;
+    *minor = 2;
+    return n;
+}
+
+/* Only the 'RSMB' provider is called: a RawSMBIOSData header (calling method, major and minor
+ * version, DMI revision, table length), then the table. Returns the size written, or the size
+ * needed when the buffer is too small. */
+DWORD GetSystemFirmwareTable(DWORD provider, DWORD id, uint8_t *buffer, DWORD size)
+{
+    (void)id;
+    uint8_t major = 0, minor = 0;
+    uint8_t *table = provider == RSMB ? malloc(SMBIOS_TABLE_MAX) : NULL;
+    DWORD length = table ? (DWORD)read_smbios(table, &major, &minor) : 0;
+    if (length == 0) {
+        errno = ERROR_INVALID_PARAMETER;
+    } else if (buffer == NULL || size < length + 8) {
+        errno = ERROR_INSUFFICIENT_BUFFER;
+    } else {
+        buffer[0] = 0;
+        buffer[1] = major;
+        buffer[2] = minor;
+        buffer[3] = 0;
+        memcpy(buffer + 4, &length, 4);
+        memcpy(buffer + 8, table, length);
+    }
+    free(table);
+    return length == 0 ? 0 : length + 8;
 }
