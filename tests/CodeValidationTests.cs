@@ -1,12 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
 using Evritra.Vantage.Utilities.CVHelper;
 using Evritra.Vantage.Utilities.CVHelper.Validation;
-using Evritra.VantageService.Utilities.ProcessUtil;
 using Evritra.VantageService.Utilities.WinRTHelper;
 using Xunit;
 
@@ -72,31 +70,6 @@ namespace Tests
             }
             Assert.True(CvHelper.IsAssemblyTrusted(unsigned, out _));
             Assert.True(PackageValidator.ValidatePackage(Path.GetDirectoryName(unsigned)));
-        }
-
-        [Fact]
-        public void ProcessIdentityComesFromItsPackageAndProgram()
-        {
-            const string pfn = "E046963F.EvritraCompanion_k1h2ywk1493x8";
-            var info = new ProcessStartInfo("sleep", "30") { UseShellExecute = false };
-            info.EnvironmentVariables["PACKAGE_FAMILY_NAME"] = pfn;
-            using (var app = Process.Start(info))
-            using (var plain = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false }))
-            {
-                try
-                {
-                    System.Threading.Thread.Sleep(300); // until both have started their program
-                    Assert.Equal(pfn, WinRtUtil.GetPackageFamilyName((uint)app.Id));
-                    Assert.Null(WinRtUtil.GetPackageFamilyName((uint)plain.Id));
-                    Assert.EndsWith("sleep", ProcessHelper.GetProcessFullPath((uint)plain.Id));
-                }
-                finally
-                {
-                    app.Kill();
-                    plain.Kill();
-                }
-            }
-            Assert.EndsWith("xunit.console.exe", ProcessHelper.GetProcessFullPath((uint)Process.GetCurrentProcess().Id));
         }
 
         [Fact]

@@ -42,7 +42,8 @@ namespace Tests
             using (var temp = new TempFolder())
             {
                 var app = Path.GetDirectoryName(temp.WriteCabinet("app/Addins.1.0.cab", temp.Write("in/One.cab", "1"), temp.Write("in/Two.cab", "2")));
-                var work = Path.Combine(temp.Path, "work");
+                // A temp folder under a user folder such as C:\Users\j.cabot keeps its name.
+                var work = Path.Combine(temp.Path, "j.cabot", "work");
                 Directory.CreateDirectory(work);
 
                 Assert.True(AddinSetup.ExtractAddinCab(app, work));
@@ -64,6 +65,10 @@ namespace Tests
                 Assert.Equal("pt-br", OsInfo.PreferedEulanguage);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-CA");
                 Assert.Equal("fr", OsInfo.PreferedEulanguage);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("es-MX");
+                Assert.Equal("es-la", OsInfo.PreferedEulanguage);
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("cs-CZ");
+                Assert.Equal("cz", OsInfo.PreferedEulanguage);
             }
             finally
             {

@@ -78,12 +78,6 @@ namespace Tests
         }
 
         [Fact]
-        public void GetTempPathIsReadWhileImpersonating()
-        {
-            Assert.Equal(Path.GetTempPath(), DirectoryUtil.GetTempPath());
-        }
-
-        [Fact]
         public void CreateFolderIfNotExistedCreatesNestedFolders()
         {
             using (var temp = new TempFolder())

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Evritra.VantageService.Utilities.DeviceInformation;
@@ -11,7 +12,19 @@ namespace Evritra.Vantage.SetupUtility.Utilities
         /// <summary>
         /// The languages whose license agreement differs by region or script.
         /// </summary>
-        private static readonly string[] RegionalEulaLanguages = { "es-la", "pt-br", "pt-pt", "zh-hans", "zh-hant", "zh-tw" };
+        private static readonly string[] RegionalEulaLanguages = { "pt-br", "pt-pt", "zh-hans", "zh-hant", "zh-tw" };
+
+        /// <summary>
+        /// The countries of Latin America with a Spanish culture; their Spanish has the agreement
+        /// "es-la", as has Latin-American Spanish itself ("es-419").
+        /// </summary>
+        private static readonly string[] LatinAmericanRegions =
+            { "419", "ar", "bo", "cl", "co", "cr", "cu", "do", "ec", "gt", "hn", "mx", "ni", "pa", "pe", "pr", "py", "sv", "uy", "ve" };
+
+        /// <summary>
+        /// Languages whose agreement is keyed otherwise than by their ISO code.
+        /// </summary>
+        private static readonly Dictionary<string, string> EulaLanguageKeys = new Dictionary<string, string> { ["cs"] = "cz", ["fil"] = "tl" };
 
         public static string OsVersion => Device.Os.OsFullVersion;
 
@@ -21,7 +34,8 @@ namespace Evritra.Vantage.SetupUtility.Utilities
 
         /// <summary>
         /// The user's language as the license agreements are keyed: lowercase, with its region or
-        /// script only where one has its own agreement ("pt-BR" gives "pt-br", "fr-CA" gives "fr").
+        /// script only where one has its own agreement ("pt-BR" gives "pt-br", "fr-CA" gives "fr",
+        /// "es-MX" gives "es-la", "cs-CZ" gives "cz").
         /// </summary>
         public static string PreferedEulanguage
         {
@@ -30,12 +44,17 @@ namespace Evritra.Vantage.SetupUtility.Utilities
                 for (var culture = CultureInfo.CurrentUICulture; !string.IsNullOrEmpty(culture.Name); culture = culture.Parent)
                 {
                     var name = culture.Name.ToLowerInvariant();
+                    if (name.StartsWith("es-", StringComparison.Ordinal) && LatinAmericanRegions.Contains(name.Substring(3)))
+                    {
+                        return "es-la";
+                    }
                     if (RegionalEulaLanguages.Contains(name))
                     {
                         return name;
                     }
                 }
-                return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+                var language = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+                return EulaLanguageKeys.TryGetValue(language, out var key) ? key : language;
             }
         }
     }

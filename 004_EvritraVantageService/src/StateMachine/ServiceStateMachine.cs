@@ -26,7 +26,6 @@ namespace Evritra.VantageService.StateMachine
         private ServiceStateMachine()
         {
             this._serviceStateMachine = new StateMachine<ServiceState, ServiceStateTrigger>(ServiceState.Init);
-            this._serviceStateMachine.OnTransitioned(t => LogUtil.Logger.Trace($"Service state {t.Source} -> {t.Destination}"));
 
             // Stopping
             this._serviceStateMachine.Configure(ServiceState.Stopping);

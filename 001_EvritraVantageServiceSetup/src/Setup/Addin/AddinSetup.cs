@@ -35,7 +35,7 @@ namespace Evritra.Vantage.ServiceSetup.Setup.Addin
                 {
                     // Only top-level files are renamed, for example x.cab becomes x.7z. Subfolders
                     // are left as they are.
-                    File.Move(f, f.Replace(".cab", ".7z"));
+                    File.Move(f, Path.ChangeExtension(f, ".7z"));
                 }
             }
             catch (Exception e)

@@ -34,10 +34,8 @@ namespace Evritra.Vantage.ServiceSetup.Setup.ImcPlugin
                 }
                 foreach (string pluginFile in Directory.GetFiles(pluginDestPath))
                 {
-                    // Replace swaps every ".cab" in the full path, not only the extension, so a
-                    // ".cab" in the folder names also changes the target path. File.Move throws if
-                    // the target file already exists.
-                    File.Move(pluginFile, pluginFile.Replace(".cab", ".7z"));
+                    // File.Move throws if the target file already exists.
+                    File.Move(pluginFile, Path.ChangeExtension(pluginFile, ".7z"));
                 }
             }
             catch (Exception e)
