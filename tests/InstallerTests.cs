@@ -41,13 +41,13 @@ namespace Tests
         {
             using (var temp = new TempFolder())
             {
-                var app = Path.GetDirectoryName(temp.WriteCabinet("app/Addins.1.0.cab", temp.Write("in/One.cab", "1"), temp.Write("in/Two.cab", "2")));
+                var app = Path.GetDirectoryName(temp.WriteCabinet("app/Addins.1.0.cab", temp.Write("in/One.cab", "1"), temp.Write("in/Two.cab", "2"), temp.Write("in/readme.txt", "3")));
                 // A temp folder under a user folder such as C:\Users\j.cabot keeps its name.
                 var work = Path.Combine(temp.Path, "j.cabot", "work");
                 Directory.CreateDirectory(work);
 
                 Assert.True(AddinSetup.ExtractAddinCab(app, work));
-                Assert.Equal(new[] { "One.7z", "Two.7z" }, Directory.GetFiles(Path.Combine(work, "Addins")).Select(Path.GetFileName).OrderBy(name => name));
+                Assert.Equal(new[] { "One.7z", "readme.txt", "Two.7z" }, Directory.GetFiles(Path.Combine(work, "Addins")).Select(Path.GetFileName).OrderBy(name => name));
                 Assert.False(AddinSetup.ExtractAddinCab(work, work));
             }
         }

@@ -33,9 +33,9 @@ namespace Evritra.Vantage.ServiceSetup.Setup.Addin
                 // Rename all extracted files from *.cab to *.7z
                 foreach (var f in Directory.GetFiles(addinTemp))
                 {
-                    // Only top-level files are renamed, for example x.cab becomes x.7z. Subfolders
-                    // are left as they are.
-                    File.Move(f, Path.ChangeExtension(f, ".7z"));
+                    // Only top-level .cab files are renamed, for example x.cab becomes x.7z. Other
+                    // files and subfolders are left as they are.
+                    if (Path.GetExtension(f) == ".cab") File.Move(f, Path.ChangeExtension(f, ".7z"));
                 }
             }
             catch (Exception e)

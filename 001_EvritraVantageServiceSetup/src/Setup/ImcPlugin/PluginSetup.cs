@@ -35,7 +35,7 @@ namespace Evritra.Vantage.ServiceSetup.Setup.ImcPlugin
                 foreach (string pluginFile in Directory.GetFiles(pluginDestPath))
                 {
                     // File.Move throws if the target file already exists.
-                    File.Move(pluginFile, Path.ChangeExtension(pluginFile, ".7z"));
+                    if (Path.GetExtension(pluginFile) == ".cab") File.Move(pluginFile, Path.ChangeExtension(pluginFile, ".7z"));
                 }
             }
             catch (Exception e)
