@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
 using Evritra.Vantage.SetupUtility.Helpers;
+using Evritra.VantageService.Addin;
 using Evritra.VantageService.Utilities;
 using Evritra.VantageService.Utilities.Addin;
 using Evritra.VantageService.Utilities.ProcessUtil;
@@ -37,6 +39,24 @@ namespace Tests
 
             var subscriptionXml = new VantageSubscription { Addins = new[] { manifest } }.ToXml();
             Assert.Equal("Test.Echo", VantageSubscription.FromXml(subscriptionXml).Addins[0].Contracts[0].Name);
+        }
+
+        [Fact]
+        public void ReleasedHostsServeAnAddinOnlyAfterTheyAreCheckedAgain()
+        {
+            var addin = typeof(AddinTests).Assembly.Location;
+            AddinHostValidator.ValidateAndLockAddinHosts();
+            Assert.EndsWith("EvritraVantage-(HostCheck).exe", AddinHostValidator.GetAddinHostPath(addin, "Evritra.Vantage.HostCheck"));
+            AddinHostValidator.ReleaseAllAddinHosts();
+            try
+            {
+                Assert.Throws<PlatformNotSupportedException>(() => AddinHostValidator.GetAddinHostPath(addin, "Evritra.Vantage.HostCheck"));
+            }
+            finally
+            {
+                AddinHostValidator.ValidateAndLockAddinHosts();
+            }
+            Assert.EndsWith("EvritraVantage-(HostCheck).exe", AddinHostValidator.GetAddinHostPath(addin, "Evritra.Vantage.HostCheck"));
         }
 
         [Fact]

@@ -5,13 +5,17 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 using Evritra.VantageService.Addin;
+using Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect;
+using Evritra.VantageService.ContractHandler.DeviceInfo.Monitor;
 using Evritra.VantageService.ContractHandler.EventPump;
+using Evritra.VantageService.LocalSettings;
 using Evritra.VantageService.StateMachine;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.DeviceInformation;
@@ -89,6 +93,15 @@ namespace Tests
                 var mhz = double.Parse(File.ReadLines("/proc/cpuinfo").First(line => line.StartsWith("cpu MHz")).Split(':')[1].Trim(),
                     System.Globalization.CultureInfo.InvariantCulture);
                 Assert.InRange((double)samples.Last()["cpuGhz"], mhz / 1000 - 0.1, mhz / 1000 + 0.1);
+
+                // A requested interval sets the pace: three samples 200 ms apart.
+                var paced = 0;
+                var clock = Stopwatch.StartNew();
+                new RpcClient(endpoint).MakeRequest(
+                    new Request { Contract = "VantageService.DeviceInfo", Command = "Monitor-SystemPerformance", Payload = "{\"intervalMs\":200}" }.ToJson(),
+                    progress => ++paced == 3 ? RpcCallbackResult.Cancel : RpcCallbackResult.Continue);
+                Assert.Equal(3, paced);
+                Assert.InRange(clock.ElapsedMilliseconds, 500, 2000);
             }
             finally
             {
@@ -96,6 +109,34 @@ namespace Tests
                 Task.WaitAll(workers.ToArray());
                 server.Stop();
             }
+        }
+
+        [Fact]
+        public void FrequencyStatesAreReadWholeWithTheirFullHitCounts()
+        {
+            // Windows' layout: the processor count, each processor's offset, then at each offset
+            // its number, its state count and 16 bytes a state (hit count, percent at byte 8).
+            var count = Environment.ProcessorCount;
+            const int size = 8 + 3 * 16;
+            var buffer = new byte[4 * (1 + count) + count * size];
+            BitConverter.GetBytes(count).CopyTo(buffer, 0);
+            for (var cpu = 0; cpu < count; cpu++)
+            {
+                var offset = 4 * (1 + count) + cpu * size;
+                BitConverter.GetBytes(offset).CopyTo(buffer, 4 * (1 + cpu));
+                BitConverter.GetBytes(3).CopyTo(buffer, offset + 4);
+                for (var state = 0; state < 3; state++)
+                {
+                    BitConverter.GetBytes(0x100000000UL + (ulong)state).CopyTo(buffer, offset + 8 + 16 * state);
+                    buffer[offset + 16 + 16 * state] = (byte)(50 + 25 * state);
+                }
+            }
+
+            var read = typeof(CpuFrequencyMonitor).GetMethod("GetStateDistributions", BindingFlags.NonPublic | BindingFlags.Static);
+            var distributions = ((IEnumerable<CpuFrequencyMonitor.StateDistribution>)read.Invoke(null, new object[] { buffer })).ToList();
+            Assert.Equal(count, distributions.Count);
+            Assert.Equal(new[] { 0x100000000UL, 0x100000001UL, 0x100000002UL }, distributions.Last().States.Select(state => state.Hits));
+            Assert.Equal(new byte[] { 50, 75, 100 }, distributions.Last().States.Select(state => state.PercentFrequency));
         }
 
         [Fact]
@@ -172,6 +213,13 @@ namespace Tests
             Assert.Equal(segment, (string)config["segment"]);
             Assert.Equal("Owner", (string)config["smbRole"]);
             Assert.Equal("a,b", (string)config["customtags"]);
+
+            // A restarted service has not read the user's file yet; a partial update keeps the
+            // fields it leaves out from that file.
+            var restarted = (SelfSelectAgent)Activator.CreateInstance(typeof(SelfSelectAgent), true);
+            Assert.True(restarted.UpdateConfig("{\"customtags\":\"c\"}"));
+            Assert.Equal(segment, restarted.GetConfig().Segment);
+            Assert.Equal("Owner", restarted.GetConfig().SmbRole);
         }
 
         [Fact]
@@ -241,6 +289,12 @@ namespace Tests
             Service.Dispatch("Evritra.Vantage.AddinSetting", "DeleteSetting", setting);
             Assert.Null((string)Payload(Service.Dispatch("Evritra.Vantage.AddinSetting", "ReadSetting", setting))["value"]);
             Assert.Equal(498, Service.Dispatch("Evritra.Vantage.AddinSetting", "ReadSetting", "{bad").ErrorCode);
+
+            // A store that failed to open is opened by the next Setup.
+            LocalSettingsDb.Dispose();
+            LocalSettingsDb.Setup("/nonexistent/LocalSettings.db");
+            LocalSettingsDb.Setup(null);
+            Assert.Equal("true", Service.Dispatch("Evritra.Vantage.AddinSetting", "WriteSetting", setting).Payload);
         }
 
         [Fact]

@@ -139,12 +139,11 @@ namespace Evritra.VantageService
                 request.Method = "GET";
                 request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                 request.Proxy = GetSystemWebProxy();
-                // The User-Agent is sent only on conditional requests. A 304 is thrown by
-                // GetResponse and ends as null.
+                request.UserAgent = UserAgent;
+                // A 304 to a conditional request is thrown by GetResponse and ends as null.
                 if (!string.IsNullOrEmpty(lastEtag))
                 {
                     request.Headers.Add(HttpRequestHeader.IfNoneMatch, lastEtag);
-                    request.UserAgent = UserAgent;
                 }
 
                 using (var response = (HttpWebResponse) request.GetResponse())

@@ -53,8 +53,8 @@ namespace Evritra.VantageService
                     var process = Process.GetProcessById((int) pid);
                     // Exited fires only with EnableRaisingEvents on; the handler must be attached
                     // before the process can exit unseen.
-                    process.EnableRaisingEvents = true;
                     process.Exited += OnProcessExit;
+                    process.EnableRaisingEvents = true;
                     ConnectedClients.Add(process);
                     // This is raised while holding Locker, so handlers must not block on this
                     // class from another thread.

@@ -83,6 +83,17 @@ namespace Evritra.VantageService.Addin
                 {
                     lock (IdleFsmLock)
                     {
+                        // A host that left Idle before this ran is not queued, since its removal
+                        // may already have run. The read lock waits for a transition in progress.
+                        addinFsm._readerWriterLockSlim.EnterReadLock();
+                        using (new DisposeAction(() => addinFsm._readerWriterLockSlim.ExitReadLock()))
+                        {
+                            if (!addinFsm._fsm.IsInState(AddinState.Idle))
+                            {
+                                return;
+                            }
+                        }
+
                         // When full, the oldest idle host is evicted. With quota 5 and five
                         // queued, a sixth arrival terminates the first.
                         if (IdleFsm.Count >= IdleQuota)
@@ -124,7 +135,8 @@ namespace Evritra.VantageService.Addin
         public event EventHandler Terminating;
 
         /// <summary>
-        /// Also queued, so an add and a remove for the same instance may run in either order.
+        /// Also queued, so an add and a remove for the same instance may run in either order; an
+        /// add that comes last finds the host no longer idle.
         /// </summary>
         private static void RemoveFromIdleFsm(AddinFsm addinFsm)
         {

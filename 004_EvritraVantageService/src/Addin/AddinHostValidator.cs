@@ -68,6 +68,9 @@ namespace Evritra.VantageService.Addin
                     fileStream.Dispose();
                 }
             }
+
+            // Released hosts are no longer held, so they count as unchecked again.
+            LockedHosts.Clear();
         }
 
         private static void CopyAndLockAddinHost(string originalHost, string targetHostPath)

@@ -331,7 +331,7 @@ namespace Evritra.VantageService.AutoUpdate
                         ReportUpdateStatus(new UpdateStatus
                         {
                             Status = "InProgress",
-                            UpdateComponent = subscriptions.Service.Name,
+                            UpdateComponent = subscriptions.Service?.Name,
                             Progress = 100
                         });
                         // Unused add-ins are only removed when nothing changed; after an install

@@ -26,15 +26,15 @@ namespace Evritra.VantageService.LocalSettings
 );
 ";
 
-        private const string UpdateOrInsertData = @"update {0} Set Value =@value where Key =@key and UserName=@username;
-insert into {0} (Key,Value,UserName) select @key, @value, @username where (select changes() = 0);";
+        private const string UpdateOrInsertData = @"update '{0}' Set Value =@value where Key =@key and UserName=@username;
+insert into '{0}' (Key,Value,UserName) select @key, @value, @username where (select changes() = 0);";
 
-        private const string QueryData = "select Value from {0} where Key=@key and UserName=@username";
+        private const string QueryData = "select Value from '{0}' where Key=@key and UserName=@username";
 
         private const string QueryAll =
-            "select * from {0} where UserName=@username";
+            "select * from '{0}' where UserName=@username";
 
-        private const string DeleteData = "delete from {0} where Key=@key and UserName=@username";
+        private const string DeleteData = "delete from '{0}' where Key=@key and UserName=@username";
 
 
         private static SQLiteConnection _dbConnection;
@@ -238,6 +238,8 @@ insert into {0} (Key,Value,UserName) select @key, @value, @username where (selec
             catch (Exception e)
             {
                 LogUtil.Logger.Error(e.Message);
+                _dbConnection?.Dispose();
+                _dbConnection = null;
             }
         }
 

@@ -172,9 +172,11 @@ namespace Evritra.VantageService.Subscription
                 AddinMap.TryRemove(addin.Name, out _);
                 foreach (var contract in addin.Contracts)
                 {
-                    // Drops every contract name, even one another addin had taken over on a
-                    // duplicate.
-                    ContractAddinMap.TryRemove(contract.Name, out _);
+                    // A contract name another addin had taken over on a duplicate stays with it.
+                    if (ContractAddinMap.TryGetValue(contract.Name, out var owner) && owner == addin)
+                    {
+                        ContractAddinMap.TryRemove(contract.Name, out _);
+                    }
                 }
             }
             catch (Exception ex)

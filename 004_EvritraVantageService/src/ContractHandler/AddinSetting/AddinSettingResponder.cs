@@ -19,7 +19,7 @@ namespace Evritra.VantageService.ContractHandler.AddinSetting
 
         /// <summary>
         /// A command name that is not matched still returns success with an empty payload. Any
-        /// exception returns error 498 with the message in the payload.
+        /// exception returns error 498 with the message in the description and the payload.
         /// </summary>
         public static Response HandleCommand(string command, string payload)
         {
@@ -67,6 +67,7 @@ namespace Evritra.VantageService.ContractHandler.AddinSetting
             {
                 LogUtil.Logger.Error(ex.Message);
                 rsp.ErrorCode = 498;
+                rsp.ErrorDesc = ex.Message;
                 rsp.Payload = "exception:" + ex.Message;
             }
 

@@ -309,8 +309,16 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
         {
             ushort nativeMachine, processMachine;
             // The return value is ignored. If the call fails, nativeMachine keeps whatever the
-            // interop leaves in it.
-            IsWow64Process2(System.Diagnostics.Process.GetCurrentProcess().Handle, out processMachine, out nativeMachine);
+            // interop leaves in it. A Windows without the function is taken as not ARM.
+            try
+            {
+                IsWow64Process2(System.Diagnostics.Process.GetCurrentProcess().Handle, out processMachine, out nativeMachine);
+            }
+            catch (EntryPointNotFoundException e)
+            {
+                LogUtil.Logger.Info("IsWow64Process2 is not available. Msg: " + e.Message);
+                return false;
+            }
 
             return nativeMachine == 43620;
         }

@@ -72,6 +72,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo
             // figures, and only the CPU values are refreshed.
             var memoryUsage = Device.MemoryUsage;
             var total = memoryUsage.TotalSizeInBytes;
+            // The payload may ask for another sampling interval; without a positive one it stays
+            // at one second.
+            var intervalMs = string.IsNullOrEmpty(payload) ? 0 : SystemPerformanceMonitorRequest.FromJson(payload)?.IntervalMs ?? 0;
 
             var clientResponse = new Response
             {
@@ -85,8 +88,8 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo
                 var cpuFreqMonitor = new CpuFrequencyMonitor();
                 while (true)
                 {
-                    // sleep 1s in order to sample
-                    Thread.Sleep(1000);
+                    // sleep one interval in order to sample
+                    Thread.Sleep(intervalMs > 0 ? intervalMs : 1000);
                     var cpuFrequency = cpuFreqMonitor.Update();
                     var cpuLoadValue = cpuLoadMonitor.NextValue();
 

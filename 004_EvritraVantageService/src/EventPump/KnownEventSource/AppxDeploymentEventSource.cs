@@ -99,8 +99,16 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
         public void Start()
         {
             // Replays records written since the saved bookmark before live watching begins, so
-            // installs made while the service was stopped are still reported.
-            RefreshAppxStatus();
+            // installs made while the service was stopped are still reported. A failed replay is
+            // only logged, so live watching still begins.
+            try
+            {
+                RefreshAppxStatus();
+            }
+            catch (Exception ex)
+            {
+                LogUtil.Logger.Warn("failed to replay AppxDeployment events, " + ex.Message);
+            }
 
             if (_eventWatcher != null)
             {

@@ -90,6 +90,9 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
         {
             try
             {
+                // The cache is first brought to this user's file, so the merge below fills the
+                // fields left out from this user's own values.
+                GetConfig();
                 lock (_locker)
                 {
                     using (new ImpersonateHelper())
@@ -153,9 +156,9 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
 
         public SelfSelectConfig GetConfig()
         {
-            try
+            lock (_locker)
             {
-                lock (_locker)
+                try
                 {
                     using (new ImpersonateHelper())
                     {
@@ -172,16 +175,16 @@ namespace Evritra.VantageService.ContractHandler.CustomerInfo.SelfSelect
                         }
                     }
                 }
+                catch (Exception e)
+                {
+                    // Any read failure, including a missing file, replaces the cache with an empty
+                    // config, still under the lock. _lastCfgFilePath has already been updated at
+                    // that point, so the failure is not retried for the same path.
+                    _cachedConfig = new SelfSelectConfig();
+                    LogUtil.Logger.Warn("Exception while GetConfig. ErrMsg: " + e.Message);
+                }
+                return _cachedConfig;
             }
-            catch (Exception e)
-            {
-                // Any read failure, including a missing file, replaces the cache with an empty
-                // config. _lastCfgFilePath has already been updated at that point, so the failure
-                // is not retried for the same path.
-                _cachedConfig = new SelfSelectConfig();
-                LogUtil.Logger.Warn("Exception while GetConfig. ErrMsg: " + e.Message);
-            }
-            return _cachedConfig;
         }
 
         private static void FireSelfSelectChangeEvent(SelfSelectConfig config)

@@ -42,8 +42,8 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
         private readonly SemaphoreSlim _essentialLockSemaphore = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Starts at zero, so the loop sleeps for the full hour unless Dispose or a network
-        /// recovery releases it. The maximum of 1 means a second Release before a wait throws
-        /// SemaphoreFullException.
+        /// recovery releases it. The maximum of 1 makes a second Release before a wait throw
+        /// SemaphoreFullException, which the releasers pass over: the loop is woken already.
         /// </summary>
         private readonly SemaphoreSlim _refreshTagsSemaphore = new SemaphoreSlim(0, 1);
 
@@ -96,7 +96,14 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
         {
             _exit = true;
             // Wakes the loop right away so it sees _exit instead of waiting out the hour.
-            _refreshTagsSemaphore.Release();
+            try
+            {
+                _refreshTagsSemaphore.Release();
+            }
+            catch (SemaphoreFullException)
+            {
+                // Released already: the loop wakes all the same.
+            }
         }
 
         private static bool IsConsumerVantageInstalled()
@@ -289,7 +296,14 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
                 {
                     // The 5-second delay lets the connection settle before the loop is woken.
                     await Task.Delay(5000);
-                    _refreshTagsSemaphore.Release();
+                    try
+                    {
+                        _refreshTagsSemaphore.Release();
+                    }
+                    catch (SemaphoreFullException)
+                    {
+                        // Released already: the loop wakes all the same.
+                    }
                 });
             }
         }

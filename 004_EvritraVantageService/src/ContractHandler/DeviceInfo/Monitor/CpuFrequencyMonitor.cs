@@ -79,8 +79,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
                 var hitlist = new List<HitCount>();
 
-                // Only the bytes handed in are parsed, so a StateCount larger than fits leaves
-                // later records short of 16 bytes.
+                // The bytes handed in hold all StateCount records.
                 for (var i = 0; i < StateCount; i++)
                     hitlist.Add(new HitCount(array.Skip(8 + 16 * i).Take(16).ToArray()));
 
@@ -101,9 +100,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
             public HitCount(byte[] array)
             {
                 ulong[] countArray = new ulong[1];
-                // Only the low 4 bytes of the 8-byte hit counter are copied, so Hits holds the low
-                // 32 bits; the percent of maximum frequency sits at byte 8.
-                Buffer.BlockCopy(array, 0, countArray, 0, 4);
+                // The whole 8-byte hit counter is copied; the percent of maximum frequency sits at
+                // byte 8.
+                Buffer.BlockCopy(array, 0, countArray, 0, 8);
 
                 Hits = countArray[0];
                 PercentFrequency = array[8];
@@ -213,7 +212,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
             for (var i = 0; i < System.Environment.ProcessorCount; i++)
             {
-                var sd = new StateDistribution(array.Skip(dis.OffSets[i]).Take(StateDistribution.Size).ToArray());
+                // The header, then as many 16-byte records as the state count at bytes 4-7 gives.
+                var stateCount = BitConverter.ToInt32(array, dis.OffSets[i] + 4);
+                var sd = new StateDistribution(array.Skip(dis.OffSets[i]).Take(8 + HitCount.Size * stateCount).ToArray());
                 yield return sd;
             }
         }

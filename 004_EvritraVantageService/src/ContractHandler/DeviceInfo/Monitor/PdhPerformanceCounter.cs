@@ -13,9 +13,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
         public PdhPerformanceCounter(string counter)
         {
-            Pdh.PdhOpenQuery(null, IntPtr.Zero, out this._query);
+            Pdh.PdhOpenQuery(null, IntPtr.Zero, out this._query).ThrowIfFailed();
 
-            Pdh.PdhAddEnglishCounter(this._query, counter, IntPtr.Zero, out this._counter);
+            Pdh.PdhAddEnglishCounter(this._query, counter, IntPtr.Zero, out this._counter).ThrowIfFailed();
 
             // First collection primes rate counters so the first NextValue has two samples to
             // compare.
@@ -35,8 +35,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
         public void Dispose()
         {
-            _query.Dispose();
+            // The counter is removed before its query is closed, which frees the query's counters.
             _counter.Dispose();
+            _query.Dispose();
         }
     }
 }

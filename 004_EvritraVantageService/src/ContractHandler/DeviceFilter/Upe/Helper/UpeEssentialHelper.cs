@@ -111,7 +111,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
             try
             {
                 ulong counter = 0;
-                var sha512 = System.Security.Cryptography.SHA512.Create();
+                using var sha512 = System.Security.Cryptography.SHA512.Create();
                 var seedBytes = Encoding.UTF8.GetBytes(staticSeed);
                 //Get first counter;
                 var counterBase = generatorhelper.GetCounterBase();
