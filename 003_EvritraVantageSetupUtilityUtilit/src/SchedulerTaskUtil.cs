@@ -58,7 +58,8 @@ namespace Evritra.Vantage.SetupUtility.Utilities
         /// </summary>
         private static void CleanTaskFolder(TaskFolder folder)
         {
-            foreach (var task in folder.EnumerateTasks(null, false))
+            // Hidden tasks are listed too, since they also keep the folder from being empty.
+            foreach (var task in folder.EnumerateTasks(null, true))
             {
                 folder.DeleteTask(task.Name, false);
             }

@@ -56,7 +56,7 @@ namespace Microsoft.Win32.TaskScheduler
 
         public Task FindTask(string name, bool searchAllFolders)
         {
-            return RootFolder.EnumerateTasks(new Regex("^" + Regex.Escape(name) + "$", RegexOptions.IgnoreCase), searchAllFolders).FirstOrDefault();
+            return RootFolder.TasksOf(new Regex("^" + Regex.Escape(name) + "$", RegexOptions.IgnoreCase), searchAllFolders).FirstOrDefault();
         }
 
         internal static string[] Split(string path) => path.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
@@ -123,12 +123,20 @@ namespace Microsoft.Win32.TaskScheduler
             return task;
         }
 
-        public IEnumerable<Task> EnumerateTasks(Regex filter, bool recurse)
+        /// <summary>
+        /// This folder's tasks; no task here is hidden, so includeHidden changes nothing.
+        /// </summary>
+        public IEnumerable<Task> EnumerateTasks(Regex filter, bool includeHidden)
+        {
+            return TasksOf(filter, false);
+        }
+
+        internal List<Task> TasksOf(Regex filter, bool recurse)
         {
             lock (Lock)
             {
                 var tasks = Tasks.Values.Where(task => filter == null || filter.IsMatch(task.Name));
-                return (recurse ? tasks.Concat(Folders.Values.SelectMany(folder => folder.EnumerateTasks(filter, true))) : tasks).ToList();
+                return (recurse ? tasks.Concat(Folders.Values.SelectMany(folder => folder.TasksOf(filter, true))) : tasks).ToList();
             }
         }
 
