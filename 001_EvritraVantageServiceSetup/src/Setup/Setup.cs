@@ -100,6 +100,8 @@ namespace Evritra.Vantage.ServiceSetup.Setup
             ProgressReport.ReportProgress(ProgressReport.DeleteTmpAndDone, ProgressCallback);
             DirectoryUtil.TryDeleteDirectory(_tmpFolder, null);
 
+            // The next queued installer may go on, even while this process keeps running.
+            _mutex.ReleaseMutex();
             return true;
         }
 
@@ -131,23 +133,23 @@ namespace Evritra.Vantage.ServiceSetup.Setup
         /// </summary>
         private static void EnsureQueuedSingleton()
         {
-            // Global\ makes the name visible across sessions. With initiallyOwned true, a process
-            // that creates the mutex already owns it, so WaitOne returns at once.
-            _mutex = new Mutex(true, "Global\\{EBEDC230-AE67-4092-A00F-B30E7E87A8A7}");
+            // Global\ makes the name visible across sessions. It is created unowned, so only the
+            // WaitOne below takes it, once, and Install releases it once.
+            _mutex = new Mutex(false, "Global\\{EBEDC230-AE67-4092-A00F-B30E7E87A8A7}");
             while (true)
             {
                 try
                 {
                     GC.KeepAlive(_mutex);
                     // If the previous holder exited without releasing, WaitOne throws
-                    // AbandonedMutexException but still grants ownership, so the next loop pass
-                    // succeeds.
+                    // AbandonedMutexException but still grants ownership, so the loop ends there.
                     if (_mutex.WaitOne()) break;
                 }
                 catch (Exception ex)
                 {
                     Logger.Info(ex.Message);
                     ProgressReport.ReportException(ex);
+                    if (ex is AbandonedMutexException) break;
                 }
             }
         }
