@@ -110,6 +110,7 @@ namespace Evritra.VantageService
                 ConnectedClients.Remove((Process) sender);
                 Logger.Trace(string.Format("{0} exits,connected count:{1}", ((Process) sender).Id,
                     ConnectedClients.Count));
+                ((Process) sender).Dispose();
             }
 
             if (AllClientsExited())

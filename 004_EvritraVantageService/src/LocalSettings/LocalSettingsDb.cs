@@ -59,17 +59,22 @@ insert into '{0}' (Key,Value,UserName) select @key, @value, @username where (sel
         }
 
         /// <summary>
-        /// Setup can be called again afterwards to reopen.
+        /// Setup can be called again afterwards to reopen. It waits for reads and writes in
+        /// progress.
         /// </summary>
         public static void Dispose()
         {
             lock (SetupLocker)
             {
-                if (_dbConnection != null)
+                RwLock.EnterWriteLock();
+                using (new DisposeAction(() => { RwLock.ExitWriteLock(); }))
                 {
-                    _dbConnection.Close();
-                    _dbConnection.Dispose();
-                    _dbConnection = null;
+                    if (_dbConnection != null)
+                    {
+                        _dbConnection.Close();
+                        _dbConnection.Dispose();
+                        _dbConnection = null;
+                    }
                 }
             }
         }
