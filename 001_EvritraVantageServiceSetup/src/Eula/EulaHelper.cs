@@ -62,12 +62,12 @@ namespace Evritra.Vantage.ServiceSetup.Eula
         /// <summary>
         /// Transforms the input language into supported language and gets the EULA, defaults to en if no supported language is found.
         /// </summary>
-        public static string GetEula(string preferedLanguage)
+        public static string GetEula(string preferredLanguage)
         {
             // There is no fallback from a regional code to its base language, so "fr-ca" returns
             // English rather than French. A null argument makes ContainsKey throw
             // ArgumentNullException.
-            return LanguageEulaDict.ContainsKey(preferedLanguage) ? LanguageEulaDict[preferedLanguage] : LanguageEulaDict["en"];
+            return LanguageEulaDict.ContainsKey(preferredLanguage) ? LanguageEulaDict[preferredLanguage] : LanguageEulaDict["en"];
         }
         #endregion
     }

@@ -68,7 +68,7 @@ namespace Evritra.Vantage.ServiceSetup.Setup
                 RebootHelper.NeedRebootDelete(vantageServicePfnFolder))
             {
                 if (MessageBox.Show(StringLoader.GetString("PreviousInstallNotCompleted"),
-                    StringLoader.GetString("Mainwinodw-Title"),
+                    StringLoader.GetString("MainWindow-Title"),
                     MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                 {
                     RebootHelper.RebootSystem();

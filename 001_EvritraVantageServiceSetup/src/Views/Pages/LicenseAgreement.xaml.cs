@@ -40,7 +40,7 @@ namespace Evritra.Vantage.ServiceSetup.Views.Pages
             if(!FileSystemUtil.SystemSecureFolder.CreateFolder(VantageConfigUtil.ServiceConfigRoot) && RebootHelper.NeedRebootDelete(VantageConfigUtil.ServiceConfigRoot))
             {
                 if(MessageBox.Show(StringLoader.GetString("PreviousInstallNotCompleted"), 
-                       StringLoader.GetString("Mainwinodw-Title"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
+                       StringLoader.GetString("MainWindow-Title"), MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                 {
                     RebootHelper.RebootSystem();
                 }
