@@ -40,7 +40,7 @@ namespace Evritra.Vantage.ServiceSetup
             {
                 if (!_isSilent)
                 {
-                    MessageBox.Show(ex?.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 ProgressReport.ReportException(ex);
 

@@ -124,8 +124,7 @@ namespace Evritra.Vantage.ServiceSetup.Setup.VanSvc
             {
                 return false;
             }
-            var isPackageGood = PackageValidator.ValidatePackage(dir);
-            return isPackageGood;
+            return PackageValidator.ValidatePackage(dir);
         }
 
         private static string GetServiceImagePath(string svcName)
@@ -136,8 +135,7 @@ namespace Evritra.Vantage.ServiceSetup.Setup.VanSvc
                 return null;
             }
 
-            var dir = new FileInfo(fullImagePath);
-            return dir.Directory?.FullName;
+            return new FileInfo(fullImagePath).Directory?.FullName;
         }
 
         private static string GetServiceImageFullPath(string svcName)
