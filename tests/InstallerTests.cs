@@ -62,13 +62,13 @@ namespace Tests
             try
             {
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("pt-BR");
-                Assert.Equal("pt-br", OsInfo.PreferedEulanguage);
+                Assert.Equal("pt-br", OsInfo.PreferredEulaLanguage);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("fr-CA");
-                Assert.Equal("fr", OsInfo.PreferedEulanguage);
+                Assert.Equal("fr", OsInfo.PreferredEulaLanguage);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("es-MX");
-                Assert.Equal("es-la", OsInfo.PreferedEulanguage);
+                Assert.Equal("es-la", OsInfo.PreferredEulaLanguage);
                 Thread.CurrentThread.CurrentUICulture = new CultureInfo("cs-CZ");
-                Assert.Equal("cz", OsInfo.PreferedEulanguage);
+                Assert.Equal("cz", OsInfo.PreferredEulaLanguage);
             }
             finally
             {

@@ -37,7 +37,7 @@ namespace Evritra.Vantage.SetupUtility.Utilities
         /// script only where one has its own agreement ("pt-BR" gives "pt-br", "fr-CA" gives "fr",
         /// "es-MX" gives "es-la", "cs-CZ" gives "cz").
         /// </summary>
-        public static string PreferedEulanguage
+        public static string PreferredEulaLanguage
         {
             get
             {

@@ -16,8 +16,8 @@ namespace Evritra.Vantage.ServiceSetup.Views.Pages
         public LicenseAgreement()
         {
             InitializeComponent();
-            // The license text is read once, in OsInfo.PreferedEulanguage.
-            TxtLicense.Text = EulaHelper.GetEula(OsInfo.PreferedEulanguage);
+            // The license text is read once, in OsInfo.PreferredEulaLanguage.
+            TxtLicense.Text = EulaHelper.GetEula(OsInfo.PreferredEulaLanguage);
         }
 
         private void OnBackClicked(object sender, EventArgs e)
