@@ -137,15 +137,15 @@ namespace Evritra.Vantage.SetupUtility.Utilities
                         Directory.Delete(folder);
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    LogUtil.Logger.Info("Pending delete folder: " + folder + ". " + ex2.Message);
+                    LogUtil.Logger.Info("Pending delete folder: " + folder + ". " + ex.Message);
                     NativeMethods.MoveFileEx(folder, null, NativeMethods.MoveFileFlags.MovefileDelayUntilReboot);
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                LogUtil.Logger.Error("TryDeleteDirectory(" + folder + ") failed. " + ex3.Message);
+                LogUtil.Logger.Error("TryDeleteDirectory(" + folder + ") failed. " + ex.Message);
             }
         }
 
@@ -155,24 +155,23 @@ namespace Evritra.Vantage.SetupUtility.Utilities
         /// </summary>
         public static long GetDirectorySize(DirectoryInfo directoryInfo, bool recursive = true)
         {
-            long startDirectorySize = 0L;
+            long directorySize = 0L;
             if (directoryInfo == null || !directoryInfo.Exists)
             {
-                return startDirectorySize;
+                return directorySize;
             }
-            FileInfo[] fileInfoArray = directoryInfo.GetFiles();
-            foreach (FileInfo fileInfo in fileInfoArray)
+            foreach (FileInfo fileInfo in directoryInfo.GetFiles())
             {
-                Interlocked.Add(ref startDirectorySize, fileInfo.Length);
+                Interlocked.Add(ref directorySize, fileInfo.Length);
             }
             if (recursive)
             {
                 Parallel.ForEach(directoryInfo.GetDirectories(), delegate (DirectoryInfo subDirectory)
                 {
-                    Interlocked.Add(ref startDirectorySize, GetDirectorySize(subDirectory, recursive));
+                    Interlocked.Add(ref directorySize, GetDirectorySize(subDirectory, recursive));
                 });
             }
-            return startDirectorySize;
+            return directorySize;
         }
 
         public static string GetTempPath()

@@ -31,8 +31,7 @@ namespace Evritra.Vantage.SetupUtility.Utilities
             {
                 taskName = taskName.Substring(index + 1);
             }
-            Task task = TaskService.Instance.FindTask(taskName, true);
-            return null != task;
+            return TaskService.Instance.FindTask(taskName, true) != null;
         }
 
         public static void CreateTask(string taskRootPath, string taskName, TaskDefinition td)
