@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
-using RpcClient = Evritra.Vantage;
+using Evritra.Vantage;
 using Evritra.Vantage.RpcCommon;
 using Evritra.VantageService.ConfigService;
 using Evritra.VantageService.Subscription;
@@ -133,11 +133,11 @@ namespace Evritra.VantageService.Addin
             {
                 LogUtil.Logger.Trace()?.Invoke("request " + request.Id + " forwarding to $" + Name);
                 _fsm.SetBusy();
-                var responseString = new RpcClient.RpcClient(Endpoint)
+                var responseString = new RpcClient(Endpoint)
                     .MakeRequest(request.ToJson(), progress => progressCallback?.Invoke(progress) ?? 0, heartBeat);
                 var response = Response.FromJson(responseString);
-                // Error code 1722 marks the host as gone so that IsAlive becomes false.
-                if (response.ErrorCode == 1722)
+                // An unavailable server marks the host as gone so that IsAlive becomes false.
+                if (response.ErrorCode == RpcClient.ServerUnavailable)
                 {
                     _processExited = true;
                 }
@@ -159,9 +159,9 @@ namespace Evritra.VantageService.Addin
                 Command = "EventRecieved",
                 Payload = ev.ToJson()
             };
-            var response = new RpcClient.RpcClient(Endpoint)
+            var response = new RpcClient(Endpoint)
                 .MakeRequest(request.ToJson());
-            if (Response.FromJson(response).ErrorCode == 1722)
+            if (Response.FromJson(response).ErrorCode == RpcClient.ServerUnavailable)
             {
                 _processExited = true;
             }
@@ -217,7 +217,7 @@ namespace Evritra.VantageService.Addin
             {
                 LogUtil.Logger.Trace("Notifying " + Name + " to exit");
                 var request = new Request() { Contract = "AddinHost.Terminating" };
-                LogUtil.Logger.Debug(new RpcClient.RpcClient(Endpoint).MakeRequest(request.ToJson()));
+                LogUtil.Logger.Debug(new RpcClient(Endpoint).MakeRequest(request.ToJson()));
                 LogUtil.Logger.Trace("Killing  " + Name + " AddinHost...");
                 _process.Kill();
             }

@@ -15,7 +15,7 @@ namespace Evritra.Vantage
         /// <summary>
         /// RPC_S_SERVER_UNAVAILABLE: callers read it as "the host is gone".
         /// </summary>
-        private const int ServerUnavailable = 1722;
+        public const int ServerUnavailable = 1722;
         private const int ConnectTimeoutMs = 3000;
 
         private readonly string _endpoint;
