@@ -168,12 +168,12 @@ namespace Evritra.VantageService
                 {
                     ErrorCode = e.HResult,
                     ErrorDesc = e.InnerException == null ? e.Message : e.InnerException.Message,
-                    Payload = (string) null,
+                    Payload = null,
                     Type = ResponseType.Final
                 }.ToJson();
             }
 
-            Logger.Info()?.Invoke(string.Format("{0} time cost {1} ms", _request?.Id, (object) sw.ElapsedMilliseconds) +
+            Logger.Info()?.Invoke(string.Format("{0} time cost {1} ms", _request?.Id, sw.ElapsedMilliseconds) +
                                   "，Response: " + (Logger.Debug() == null ? null : JsonUtil.Prettify(response)));
             return true;
         }

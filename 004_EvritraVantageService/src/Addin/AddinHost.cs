@@ -241,7 +241,7 @@ namespace Evritra.VantageService.Addin
                 if (addinIdleTimeoutMap.ContainsKey("default"))
                     return addinIdleTimeoutMap["default"];
             }
-            return (uint)10;
+            return 10;
         }
 
         private void OnProcessOnExited(object o, EventArgs args)

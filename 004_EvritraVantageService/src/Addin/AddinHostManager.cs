@@ -61,8 +61,8 @@ namespace Evritra.VantageService.Addin
         {
             foreach (var pair in AddinPidMap)
             {
-                // Compared as nullable long so entries with no pid never match.
-                if ((long?) pair.Value == (long)pid)
+                // Entries with no pid never match.
+                if (pair.Value == pid)
                 {
                     return pair.Key.Split(new[] {'-'}, StringSplitOptions.RemoveEmptyEntries).Last();
                 }

@@ -17,7 +17,7 @@ namespace Evritra.VantageService.Addin
         {
             // Runs on the thread pool so the caller does not wait; a failure in one step skips the
             // steps after it.
-            Task.Run((Action) (() =>
+            Task.Run(() =>
             {
                 try
                 {
@@ -32,7 +32,7 @@ namespace Evritra.VantageService.Addin
                 {
                     LogUtil.Logger.Warn(e.Message);
                 }
-            }));
+            });
         }
         
         private static void SubscribeEventsForAddins()

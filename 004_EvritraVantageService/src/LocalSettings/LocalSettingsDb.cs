@@ -209,7 +209,7 @@ insert into '{0}' (Key,Value,UserName) select @key, @value, @username where (sel
                 {
                     using (var cmd = _dbConnection.CreateCommand())
                     {
-                        string sql = string.Format(DeleteData, localSetting.Component) ?? "";
+                        string sql = string.Format(DeleteData, localSetting.Component);
                         cmd.Parameters.Add("@key", DbType.String).Value = localSetting.Key;
                         cmd.Parameters.Add("@username", DbType.String).Value = localSetting.UserName;
                         cmd.CommandText = sql;

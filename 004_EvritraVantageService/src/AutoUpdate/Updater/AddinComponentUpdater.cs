@@ -209,7 +209,7 @@ namespace Evritra.VantageService.AutoUpdate.Updater
             {
                 if (File.Exists(manifestPath))
                 {
-                    var manifest = (UpdateComponent) AddinManifest.FromXml(File.ReadAllText(manifestPath));
+                    var manifest = AddinManifest.FromXml(File.ReadAllText(manifestPath));
                     return new Version(manifest.Version);
                 }
             }

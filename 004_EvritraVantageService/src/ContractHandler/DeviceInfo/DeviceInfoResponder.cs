@@ -59,7 +59,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo
 
                 default:
                     response.ErrorCode = 404;
-                    response.ErrorDesc = $"CommandNotSupported";
+                    response.ErrorDesc = "CommandNotSupported";
                     break;
             }
 

@@ -142,7 +142,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
                             try
                             {
                                 // Block until App respond. we will cancel listen when it fails or calls RPC.CancelCall().
-                                if ((RpcCallbackResult)Evritra.Vantage.RpcServer.ReportProgress(clientResponse.ToJson()) == RpcCallbackResult.Cancel)
+                                if (Evritra.Vantage.RpcServer.ReportProgress(clientResponse.ToJson()) == RpcCallbackResult.Cancel)
                                 {
                                     break;
                                 }

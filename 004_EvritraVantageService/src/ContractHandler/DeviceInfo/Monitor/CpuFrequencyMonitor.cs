@@ -144,7 +144,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
             double fraction = CalculateFraction(distributions, _prevDistributions);
 
             // Example: MaxFrequency 2800 MHz and fraction 0.75 give 2800 * 0.75 / 1000 = 2.1 GHz.
-            double ghz = ((double)MaxFrequency * fraction) / 1000;
+            double ghz = MaxFrequency * fraction / 1000;
 
             this._prevDistributions = distributions;
 

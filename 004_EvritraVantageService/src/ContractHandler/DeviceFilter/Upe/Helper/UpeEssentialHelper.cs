@@ -129,7 +129,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
                     var hash = sha512.ComputeHash(totalBytes);
                     // 0xC0 masks the top two bits of the third byte; together with the two zero
                     // bytes this makes an 18-bit zero prefix, roughly one match in 262,144 tries.
-                    if (hash != null && hash[0] == 0 && hash[1] == 0 && ((hash[2] & (byte)0xc0) == 0))
+                    if (hash != null && hash[0] == 0 && hash[1] == 0 && ((hash[2] & 0xc0) == 0))
                     {
                         var keyInfo = new ApiKeyInfo
                         {
