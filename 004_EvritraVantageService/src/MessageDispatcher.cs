@@ -84,26 +84,26 @@ namespace Evritra.VantageService
 
                 Logger.Debug()?.Invoke("Request Received: " + JsonUtil.Prettify(_request.ToJson()));
 
-                Response x;
+                Response result;
                 switch (this._request.Contract)
                 {
                     case "AddinEnvironment":
-                        x = AddinEnvironmentHandler.Handle(_request);
+                        result = AddinEnvironmentHandler.Handle(_request);
                         break;
                     default:
                     {
                         var addinHost = AddinHostManager.GetByContract(this._request.Contract);
-                        var response1 =
+                        var addinResponse =
                             addinHost?.ForwardRequest(_request, ReportProgress, HeartBeat);
                         Logger.Debug()?.Invoke("response from Addin for " + _request.Id + " is " +
-                                               JsonUtil.Prettify(response1?.ToJson()) + " " + (response1?.ErrorCode == 404
+                                               JsonUtil.Prettify(addinResponse?.ToJson()) + " " + (addinResponse?.ErrorCode == 404
                                                    ? ", 404 from " + addinHost.Name + ", will forward to Imc now!"
                                                    : string.Empty));
                         // A 404 from an add-in, or no add-in for the contract, falls back to the
                         // built-in responders and then the broker.
-                        if (response1 != null && response1.ErrorCode != 404)
+                        if (addinResponse != null && addinResponse.ErrorCode != 404)
                         {
-                            x = response1;
+                            result = addinResponse;
                         }
                         else
                         {
@@ -113,35 +113,35 @@ namespace Evritra.VantageService
                                     // Telemetry must come from its add-in and has no fallback.
                                     throw new NotSupportedException("TelemetryAddinMissing");
                                 case "VantageService.DeviceInfo":
-                                    x = DeviceInfoResponder.HandleCommand(_request.Command,
+                                    result = DeviceInfoResponder.HandleCommand(_request.Command,
                                         _request.Payload, ReportProgress);
                                     break;
                                 case "Utilities.DeviceFilter":
-                                    x = DeviceFilterResponder.HandleContract(this._request.Command,
+                                    result = DeviceFilterResponder.HandleContract(this._request.Command,
                                         this._request.Payload);
                                     break;
                                 case "SystemUtilities.Registry-Get-KeyChildren":
-                                    x = RegistryQueryResponsder.RequestKeyChildren(this._request.Payload);
+                                    result = RegistryQueryResponsder.RequestKeyChildren(this._request.Payload);
                                     break;
                                 case "Dependency":
-                                    x = DependencyContractResponder.HandleContract(_request.Command,
+                                    result = DependencyContractResponder.HandleContract(_request.Command,
                                         _request.Payload, _requestPid);
                                     break;
                                 case "CustomerInfo.SelfSelect":
-                                    x = SelfSelectResponder.HandleContract(_request.Command, _request.Payload);
+                                    result = SelfSelectResponder.HandleContract(_request.Command, _request.Payload);
                                     break;
                                 case "Evritra.Vantage.EventHub":
-                                    x = EventResponder.HandleCommand(_request.Command, _request.Payload, _requestPid,
+                                    result = EventResponder.HandleCommand(_request.Command, _request.Payload, _requestPid,
                                         HeartBeat);
                                     break;
                                 case "VantageService.UPE":
-                                    x = UpeResponder.HandleContract(_request.Command, _request.Payload);
+                                    result = UpeResponder.HandleContract(_request.Command, _request.Payload);
                                     break;
                                 case "Evritra.Vantage.AddinSetting":
-                                    x = AddinSettingResponder.HandleCommand(_request.Command, _request.Payload);
+                                    result = AddinSettingResponder.HandleCommand(_request.Command, _request.Payload);
                                     break;
                                 default:
-                                    x = ForwardCallToImc(_request);
+                                    result = ForwardCallToImc(_request);
                                     break;
                             }
                         }
@@ -152,12 +152,12 @@ namespace Evritra.VantageService
 
                 sw.Stop();
 
-                if (x != null)
+                if (result != null)
                 {
                     // Service-side elapsed time is attached before serialising; a null response
                     // leaves the output null.
-                    x.SetPerformanceData("service", sw.ElapsedMilliseconds.ToString());
-                    response = x.ToJson();
+                    result.SetPerformanceData("service", sw.ElapsedMilliseconds.ToString());
+                    response = result.ToJson();
                 }
             }
             catch (Exception e)

@@ -92,10 +92,10 @@ namespace Evritra.VantageService.Addin
                     // stay true after a crash.
                     _process.EnableRaisingEvents = true;
                     _process.Exited += OnProcessOnExited;
-                    int num = 0;
+                    int waits = 0;
                     // The loop body is empty; the condition does the waiting and stops early once
                     // the signal is set.
-                    while (num++ < 10 && !addinSignal.WaitOne(TimeSpan.FromSeconds(3.0)))
+                    while (waits++ < 10 && !addinSignal.WaitOne(TimeSpan.FromSeconds(3.0)))
                     {
                     }
 

@@ -129,7 +129,6 @@ namespace Evritra.VantageService.Addin
         {
             try
             {
-                AddinHost result;
                 var key = GetUserName(addin) + "-" + addin.Name;
 
                 // Per-key lock so remove, check and re-add stay atomic for one user and add-in.
@@ -145,10 +144,8 @@ namespace Evritra.VantageService.Addin
 
                     AddinHostMap.TryAdd(key, host);
 
-                    result = host;
+                    return host;
                 }
-
-                return result;
             }
             catch (Exception e)
             {
@@ -165,7 +162,6 @@ namespace Evritra.VantageService.Addin
         {
             try
             {
-                AddinHost result;
                 var key = GetUserName(addin) + "-" + addin.Name;
 
                 lock (key.GetLockObject())
@@ -180,10 +176,8 @@ namespace Evritra.VantageService.Addin
 
                     AddinHostMap.TryAdd(key, host);
 
-                    result = host;
+                    return host;
                 }
-
-                return result;
             }
             catch (Exception e)
             {

@@ -133,12 +133,12 @@ namespace Evritra.VantageService.ConfigService
             _subscriptionChoices = _cache.Subscription ?? _subscriptionChoices;
             
             CloudConfig = GetVantageServiceCloudConfig();
-            var v = GenerateSubscription(Serialization<VantageConfig>.FromXml(_cache.Cache));
+            var subscription = GenerateSubscription(Serialization<VantageConfig>.FromXml(_cache.Cache));
             // The instance is replaced only when its XML differs, so an unchanged subscription
             // keeps the same reference.
-            if (Subscription?.ToXml() != v.ToXml())
+            if (Subscription?.ToXml() != subscription.ToXml())
             {
-                Subscription = v;
+                Subscription = subscription;
             }
 
             FrontComponents = _frontComponents;
@@ -227,8 +227,7 @@ namespace Evritra.VantageService.ConfigService
         var eTag = _lastETag;
         // A null download result, such as an unchanged ETag, falls back to the cached XML. eTag is
         // written by ref, but the field is set only after parsing succeeds.
-        var s = useCache ? _cache?.Cache : HttpHelper.GetXmlString(GetConfigUrl(), ref eTag) ?? _cache?.Cache;
-        var latestContent = s;
+        var latestContent = useCache ? _cache?.Cache : HttpHelper.GetXmlString(GetConfigUrl(), ref eTag) ?? _cache?.Cache;
         var newConfig = Serialization<VantageConfig>.FromXml(latestContent);
         // The old config is read from the cache before Save overwrites it. The diff in the roll
         // steps depends on comparing new against previous.

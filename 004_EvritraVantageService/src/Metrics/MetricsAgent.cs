@@ -163,8 +163,8 @@ namespace Evritra.VantageService.Metrics
             {
                 var lastTimeStr = helper.QueryValue(VantageServiceRegPath, LastSessionTime, false);
                 var lastTime = DateTime.FromFileTime(long.Parse(lastTimeStr));
-                var interVal = DateTime.Now - lastTime;
-                return (long)interVal.TotalSeconds;
+                var interval = DateTime.Now - lastTime;
+                return (long)interval.TotalSeconds;
             }
             catch (Exception ex)
             {

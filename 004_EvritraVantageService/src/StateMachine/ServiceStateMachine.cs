@@ -131,11 +131,11 @@ namespace Evritra.VantageService.StateMachine
             }
         }
 
-        private void OnBusy(StateMachine<ServiceState, ServiceStateTrigger>.Transition obj)
+        private void OnBusy(StateMachine<ServiceState, ServiceStateTrigger>.Transition transition)
         {
             // Only coming back from an update check with no updates can leave Busy with nobody to
             // fire Idle, so that case is handled here.
-            if (obj.Source == ServiceState.InUpdateSession)
+            if (transition.Source == ServiceState.InUpdateSession)
             {
                 if ((RpcRequestCounter.RequestingCount == 0) && UwpClientHelper.AllClientsExited())
                 {

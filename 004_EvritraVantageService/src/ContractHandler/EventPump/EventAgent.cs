@@ -146,8 +146,7 @@ namespace Evritra.VantageService.ContractHandler.EventPump
         {
             RegisteredEvents.TryGetValue(eventSubscription.Name, out var existedEvent);
             var sub = EventSubscriptionExtension.Remove(existedEvent, eventSubscription, out var removedHashes);
-            var redused = sub.Item2;
-            if (redused)
+            if (sub.Item2)
             {
                 //some actual unsubscribe steps needs to be done.
                 if (eventSubscription.Name.Equals($"{KnownEvents.SchedulerTaskEvent}", StringComparison.InvariantCultureIgnoreCase))

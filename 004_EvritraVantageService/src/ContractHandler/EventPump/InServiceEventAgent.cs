@@ -78,14 +78,14 @@ namespace Evritra.VantageService.ContractHandler.EventPump
 
                         // The same arguments go out a second time under the undelayed event name,
                         // for listeners of that event.
-                        var ethEvent = new Evritra.VantageService.Utilities.EventHub.EventArgs.Event
+                        var undelayedEvent = new Evritra.VantageService.Utilities.EventHub.EventArgs.Event
                         {
                             Name = KnownEvents.UnDelayedSessionChangeEvent.ToString(),
                             EventArgs = args.ToJson()
                         };
 
                         Evritra.VantageService.EventPump.EventPump.Instance.FireEvent(@event);
-                        Evritra.VantageService.EventPump.EventPump.Instance.FireUndelayedSessionChangeEvent(ethEvent);
+                        Evritra.VantageService.EventPump.EventPump.Instance.FireUndelayedSessionChangeEvent(undelayedEvent);
                     }
                     catch (Exception)
                     {

@@ -167,12 +167,12 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
         /// Called both from the catch-up reader and from the watcher thread, so it touches only
         /// static state.
         /// </summary>
-        private static void ProcessRecord(EventRecord eEventRecord)
+        private static void ProcessRecord(EventRecord eventRecord)
         {
-            var args = AppxDeploymentStopArgs.FromEventLogProperties(eEventRecord.Properties);
+            var args = AppxDeploymentStopArgs.FromEventLogProperties(eventRecord.Properties);
 
             var pfn = WinRtUtil.PackageFamilyNameFromFullName(args.PackageFullName);
-            var bookMark = eEventRecord.Bookmark;
+            var bookMark = eventRecord.Bookmark;
             // The bookmark is saved on every exit, including the early return for unmonitored
             // packages and after an exception, so each record is consumed once whatever its
             // outcome.
@@ -196,7 +196,7 @@ namespace Evritra.VantageService.EventPump.KnownEventSource
                 {
                     var eventArg = new AppxDeploymentEventArgs
                     {
-                        User = SidToAccountName(eEventRecord.UserId),
+                        User = SidToAccountName(eventRecord.UserId),
                         Trigger = args.Operation == DeploymentOperation.Remove
                             ? AppxDeploymentTrigger.Removed
                             : AppxDeploymentTrigger.Installed,

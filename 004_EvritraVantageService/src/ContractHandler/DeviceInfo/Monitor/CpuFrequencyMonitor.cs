@@ -208,14 +208,13 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
         private static IEnumerable<StateDistribution> GetStateDistributions(byte[] array)
         {
-            var dis = new PerformanceDistribution(array);
+            var distribution = new PerformanceDistribution(array);
 
             for (var i = 0; i < System.Environment.ProcessorCount; i++)
             {
                 // The header, then as many 16-byte records as the state count at bytes 4-7 gives.
-                var stateCount = BitConverter.ToInt32(array, dis.OffSets[i] + 4);
-                var sd = new StateDistribution(array.Skip(dis.OffSets[i]).Take(8 + HitCount.Size * stateCount).ToArray());
-                yield return sd;
+                var stateCount = BitConverter.ToInt32(array, distribution.OffSets[i] + 4);
+                yield return new StateDistribution(array.Skip(distribution.OffSets[i]).Take(8 + HitCount.Size * stateCount).ToArray());
             }
         }
     }

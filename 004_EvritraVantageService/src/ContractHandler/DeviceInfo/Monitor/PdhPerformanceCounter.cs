@@ -28,9 +28,9 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
             
             // The returned status and value type are ignored; on failure the default doubleValue
             // is returned.
-            Pdh.PdhGetFormattedCounterValue(this._counter, Pdh.PDH_FMT.PDH_FMT_DOUBLE, out var dwType, out var atemp);
+            Pdh.PdhGetFormattedCounterValue(this._counter, Pdh.PDH_FMT.PDH_FMT_DOUBLE, out _, out var value);
 
-            return atemp.doubleValue;
+            return value.doubleValue;
         }
 
         public void Dispose()
