@@ -16,7 +16,7 @@ namespace Evritra.VantageService
     /// </summary>
     public class DoPostOobeInstall
     {
-        private static readonly string AddinUninstallerPath =
+        private static readonly string AddinInstallerPath =
             (Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\" + "Evritra.Vantage.AddinInstaller.exe");
         private const string VantageServiceRegPath = @"HKLM\SOFTWARE\EVRITRA\VantageService";
         private const string IsPreloadCompletedValueName = "IsProloadInstallCompleted";
@@ -31,7 +31,7 @@ namespace Evritra.VantageService
             // counts as completed.
             if (!IsPreloadCompleted())
             {
-                IntallAfterOobe();
+                InstallAfterOobe();
                 DeletePreloadValue();
             }
         }
@@ -40,7 +40,7 @@ namespace Evritra.VantageService
         /// Collects every add-in that runs as the user and passes their names in one "/di" call,
         /// separated by spaces. With none, no process is launched.
         /// </summary>
-        private static void IntallAfterOobe()
+        private static void InstallAfterOobe()
         {
             var addins = SubscriptionManager.GetAllAddins();
             List<string> ddiList = new List<string>();
@@ -59,7 +59,7 @@ namespace Evritra.VantageService
                     // Runs in the interactive user's session, because these add-ins install per
                     // user.
                     procLauncher.LaunchUserProcess(
-                        AddinUninstallerPath,
+                        AddinInstallerPath,
                         "/di " + string.Join(" ", ddiList),
                         null,
                         false,

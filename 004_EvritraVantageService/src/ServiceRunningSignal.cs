@@ -15,15 +15,15 @@ namespace Evritra.VantageService
         public static void CreateSignal()
         {
             SecurityIdentifier user = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-            var mutex = new MutexSecurity();
+            var security = new MutexSecurity();
             // Authenticated users get Synchronize only, so they can wait on the mutex but not take
             // it or change it.
             var rule = new MutexAccessRule(user, MutexRights.Synchronize, AccessControlType.Allow);
-            mutex.AddAccessRule(rule);
+            security.AddAccessRule(rule);
 
             // The mutex is held in a static field so it stays alive and owned for the process
             // lifetime.
-            _runningMutex = new Mutex(true, "Global\\" + SignalId, out _, mutex);
+            _runningMutex = new Mutex(true, "Global\\" + SignalId, out _, security);
         }
 
         /// <summary>

@@ -33,25 +33,25 @@ namespace Evritra.VantageService.Configurations
             DefaultConfigLocation = "https://files.vendor.example/enm/vantage30/service/ConfigService/stable/";
 
 
-        public static string ConfigLocation => GetVauleOrDefault("DefaultConfigLocation", DefaultConfigLocation);
+        public static string ConfigLocation => GetValueOrDefault("DefaultConfigLocation", DefaultConfigLocation);
 
         public static string SubscriptionLocation =>
-            GetVauleOrDefault("DefaultSubscriptionLocation", DefaultSubscriptionLocation);
+            GetValueOrDefault("DefaultSubscriptionLocation", DefaultSubscriptionLocation);
 
-        public static string HypothesisLocation => GetVauleOrDefault("Hypothesis", DefaultHypothesisLocation);
+        public static string HypothesisLocation => GetValueOrDefault("Hypothesis", DefaultHypothesisLocation);
 
-        public static string PackagesLocation => GetVauleOrDefault("Packages", DefaultPackages);
+        public static string PackagesLocation => GetValueOrDefault("Packages", DefaultPackages);
 
-        public static string UpeUrlBase => GetVauleOrDefault("UpeUrlHost", DefaultUpeUrlHost);
+        public static string UpeUrlBase => GetValueOrDefault("UpeUrlHost", DefaultUpeUrlHost);
 
-        public static string VantageCertHash => GetVauleOrDefault("CertHash", DefaultHashUrl);
+        public static string VantageCertHash => GetValueOrDefault("CertHash", DefaultHashUrl);
 
 
         /// <summary>
         /// A registry value is used only on an internal host; otherwise the default is returned and
         /// written back, overwriting any stored value.
         /// </summary>
-        private static string GetVauleOrDefault(string valueName, string defaultValue)
+        private static string GetValueOrDefault(string valueName, string defaultValue)
         {
             try
             {

@@ -238,13 +238,13 @@ namespace Evritra.VantageService.Metrics
             try
             {
                 // ImagePath may hold environment variables; GetFileVersion expands them.
-                var imContractorServicePath =
+                var imControllerServicePath =
                     Device.Registry.QueryValue(
                         @"HKLM\SYSTEM\CurrentControlSet\Services\ImControllerService", "ImagePath", true);
                 result.Add(new VantageComponent()
                 {
                     Name = "ImControllerService",
-                    Version = GetFileVersion(imContractorServicePath)?.ToString()
+                    Version = GetFileVersion(imControllerServicePath)?.ToString()
                 });
                 // Keyed by file name without extension, so a DLL found in several subfolders
                 // produces one entry and the last file scanned wins.

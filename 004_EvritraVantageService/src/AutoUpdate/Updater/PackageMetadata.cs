@@ -10,7 +10,7 @@ namespace Evritra.VantageService.AutoUpdate.Updater
     /// </summary>
     public class PackageMetadata : Serialization<PackageMetadata>
     {
-        public PackageMetadata.Assembly[] Assemblies { get; set; }
+        public Assembly[] Assemblies { get; set; }
 
         [XmlAttribute("checksum")] public string CheckSum { get; set; }
 

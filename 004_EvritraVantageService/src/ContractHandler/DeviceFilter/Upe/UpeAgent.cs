@@ -26,7 +26,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
     }
 
     /// <summary>
-    /// Process-wide singleton. Every method returns null early when UpeEssentialHelper.IdDidValid()
+    /// Process-wide singleton. Every method returns null early when UpeEssentialHelper.IsDidValid()
     /// fails, and in that case the constructor skips helper creation and the update loop.
     /// </summary>
     class UpeAgent : IUpeAgent
@@ -53,7 +53,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
 
         private UpeAgent()
         {
-            if (!UpeEssentialHelper.IdDidValid())
+            if (!UpeEssentialHelper.IsDidValid())
             {
                 return;
             }
@@ -66,7 +66,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
 
         public async Task<UpeEssential> HandleRegisterDeviceRequest(UpeEssential upeEssential)
         {
-            if (!UpeEssentialHelper.IdDidValid())
+            if (!UpeEssentialHelper.IsDidValid())
             {
                 return null;
             }
@@ -77,7 +77,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe
 
         public async Task<UpeEssential> HandleGetUpeEssentialRequest()
         {
-            if (!UpeEssentialHelper.IdDidValid())
+            if (!UpeEssentialHelper.IsDidValid())
             {
                 return null;
             }

@@ -31,7 +31,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
         };
         #endregion
 
-        public static bool IdDidValid()
+        public static bool IsDidValid()
         {
             // A null device id is mapped to the blacklist's "string.empty" entry, so a missing id
             // is also reported as inapplicable.
