@@ -16,6 +16,7 @@ using Evritra.VantageService.Utilities.InternetSettingHelper;
 using Evritra.VantageService.Utilities.ProcessUtil;
 using Evritra.VantageService.Utilities.SerializeUtil;
 using Microsoft.Win32;
+using Vanara.PInvoke;
 
 namespace Evritra.VantageService.ContractHandler.DependencyHandler
 {
@@ -320,7 +321,7 @@ namespace Evritra.VantageService.ContractHandler.DependencyHandler
                 return false;
             }
 
-            return nativeMachine == 43620;
+            return nativeMachine == (ushort)Kernel32.IMAGE_FILE_MACHINE.IMAGE_FILE_MACHINE_ARM64;
         }
     }
 }

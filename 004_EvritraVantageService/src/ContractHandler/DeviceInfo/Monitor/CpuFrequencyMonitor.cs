@@ -20,11 +20,11 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
             private const string NtDll = "ntdll.dll";
 
-            [DllImport("ntdll.dll", EntryPoint = "NtPowerInformation")]
+            [DllImport(NtDll, EntryPoint = "NtPowerInformation")]
             internal static extern uint NtPowerInformation(int level, IntPtr lpInputBuffer, int nInputBufferSize,
                 [Out] ProcessorPowerInformation[] lpOutputBuffer, int nOutputBufferSize);
 
-            [DllImport("ntdll.dll", EntryPoint = "NtQuerySystemInformation")]
+            [DllImport(NtDll, EntryPoint = "NtQuerySystemInformation")]
             internal static extern uint NtQuerySystemInformation(int systemInformationClass, IntPtr systemInformation, int systemInformationLength, out int returnLength);
 
             internal struct ProcessorPowerInformation
@@ -81,7 +81,7 @@ namespace Evritra.VantageService.ContractHandler.DeviceInfo.Monitor
 
                 // The bytes handed in hold all StateCount records.
                 for (var i = 0; i < StateCount; i++)
-                    hitlist.Add(new HitCount(array.Skip(8 + 16 * i).Take(16).ToArray()));
+                    hitlist.Add(new HitCount(array.Skip(8 + HitCount.Size * i).Take(HitCount.Size).ToArray()));
 
                 States = hitlist.ToArray();
             }

@@ -54,15 +54,15 @@ namespace Evritra.VantageService.ContractHandler.DeviceFilter.Upe.Helper
             var handler = new CredentialHelper();
             var essential = new UpeEssential
             {
-                ApiKey = handler.GetCredential("UPEAPIKey"),
-                AnonUserId = handler.GetCredential("UPEUserID")
+                ApiKey = handler.GetCredential(CredentialHelper.CredNameUpeapiKey),
+                AnonUserId = handler.GetCredential(CredentialHelper.CredNameUpeUserId)
             };
 
             if (essential.AnonUserId == null)
             {
                 //generate one and set into the credental manager
                 essential.AnonUserId = Guid.NewGuid().ToString();
-                handler.SetCredential("UPEUserID", essential.AnonUserId);
+                handler.SetCredential(CredentialHelper.CredNameUpeUserId, essential.AnonUserId);
             }
             //set the did
             essential.DeviceId = Did;
